@@ -106,7 +106,7 @@ namespace PortablePersonality.Service
                 byte bCmdByte;
                 m_arrByteBuffer.TryReadByte(out bCmdByte);
                 PpCommand ppCmd = PpConverter.Byte2PpCommand(bCmdByte);
-                if (ppCmd.Equals(PpCommand.netNotValid))
+                if (ppCmd.Equals(PpCommand.INVALID))
                 {
                     // The command byte is already consumed, so only the payload is skipped.
                     m_arrByteBuffer.Position += cmdPPLen;

@@ -63,23 +63,23 @@ namespace PortablePersonality.Service
             {
                 switch (command.CommandType)
                 {
-                    case PpCommand.PP_CMD_SEND_INFO:
+                    case PpCommand.SEND_INFO:
                         return this.m_bSessionOpen ? this.RecvCmd_SendInfo(command) : false;
 
-                    case PpCommand.PP_CMD_SEND_ITEM:
+                    case PpCommand.SEND_ITEM:
                         return this.m_bSessionOpen ? this.RecvCmd_SendItem(command) : false;
 
-                    case PpCommand.PP_CMD_SEND_LIST:
+                    case PpCommand.SEND_LIST:
                         return this.m_bSessionOpen ? this.RecvCmd_SendList(command) : false;
 
-                    case PpCommand.PP_CMD_INIT_SESSION:
+                    case PpCommand.SEND_INITSESSION:
                         if (!m_bSessionOpen)
                             m_bSessionOpen = true;
                         else
                             return false;
                         return this.RecvCmd_SendInitSession(command);
 
-                    case PpCommand.PP_CMD_END_SESSION:
+                    case PpCommand.SEND_SESSION_END:
                         this.m_bSessionOpen = false;
                         return this.RecvCmd_SendEndSession(command);
 

@@ -125,7 +125,7 @@ namespace PortablePersonality.Service
                 case PpCommand.REQ_CLEAN_PROFILE: // 20
                     CommandDecoder.Dec_REQ_CLEAN_PROFILE(ref this.m_commandArgs, this.m_rawPayload);
                     break;
-                case PpCommand.SEND_REG_PROFILE_LISTENER: // 12
+                case PpCommand.SEND_REGISTER_PROFILE_LISTENER: // 12
                     CommandDecoder.Dec_SEND_REG_PROFILE_LISTENER(ref this.m_commandArgs, this.m_rawPayload);
                     break;
 
@@ -159,6 +159,8 @@ namespace PortablePersonality.Service
                 // not read.
                 case PpCommand.DEVICEID:
                 case PpCommand.MODE:
+                case PpCommand.SEND_DONE:
+                case PpCommand.SEND_SESSION_END:
                     break; // Nothing to do here...
                 // Not reachable through the constructor, which already rejects INVALID. Kept so
                 // the switch covers it explicitly.

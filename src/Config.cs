@@ -330,8 +330,14 @@ namespace PortablePersonality.Service
             EventLog.CreateEventSource(Config.EventLogSource, Config.EventLogFolder);
             m_eventLog = new EventLog();
             m_eventLog.Source = Config.EventLogSource;
-            // if eventlog is full - clear values:
-            m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+            // if eventlog is full - clear values (not every event log implementation supports it):
+            try
+            {
+                m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+            }
+            catch (NotSupportedException)
+            {
+            }
 
             // get directories of Transmission Components and Profiles
             string baseDir = System.Environment.CurrentDirectory;
@@ -428,7 +434,7 @@ namespace PortablePersonality.Service
 
         static private Config m_instance = null;
         private static PpMergeMode s_defaultMergeMode = PpMergeMode.OVERWRITE;
-        private static PpProfilingMode s_defaultProfilingMode = PpProfilingMode.CHANGE_ONLY;
+        private static PpProfilingMode s_defaultProfilingMode = PpProfilingMode.UseOldButUpdateWithNew;
         private static PpMergeMode s_mergeKeyMode = PpMergeMode.UNSPECIFIED;
         private static PlatformID s_platformId = Environment.OSVersion.Platform;
         private static bool s_bAbortOnError = false;

@@ -541,6 +541,7 @@ namespace PortablePersonality.Service
 
         public void Callback_ProfileChanged(object sender, ClientInfo clientWhoUpdated, IProfileInfo profileInfo, IMemoryProfile profile)
         {
+            SendCmd_Event_ProfileUpdated(clientWhoUpdated, (ProfileInfo)profileInfo, (MemoryProfile)profile);
         }
         #endregion        
         #region callback, when a profile was send successfully to a client
@@ -558,7 +559,7 @@ namespace PortablePersonality.Service
             SyncSessionMetaData sessionData = null;
             if (m_dictSyncSession.TryGetValue(clientTo.ID, out sessionData))
             {
-                sessionData.SentProfiles.Add(profileInfo.AccountName);
+                sessionData.AddSentProfile(profileInfo.AccountName);
             }
         }
         #endregion        
@@ -574,7 +575,7 @@ namespace PortablePersonality.Service
             SyncSessionMetaData sessionData = null;
             if (m_dictSyncSession.TryGetValue(clientFrom.ID, out sessionData))
             {
-                sessionData.ReceivedProfiles.Add(profileInfo.AccountName);
+                sessionData.AddReceivedProfile(profileInfo.AccountName);
             }
         }
         #endregion
@@ -612,10 +613,10 @@ namespace PortablePersonality.Service
                     switch (cmd.CommandType)
                     {
                         // these commands are processed by the profiling session of the client
-                        case PpCommand.REQ_SESSION:
-                        case PpCommand.SEND_SESSION:
-                        case PpCommand.ACK_SESSION:
-                        case PpCommand.REQ_SESSION_END:
+                        case PpCommand.SEND_INITSESSION:
+                        case PpCommand.SEND_LIST:
+                        case PpCommand.SEND_ITEM:
+                        case PpCommand.SEND_INFO:
                         case PpCommand.SEND_SESSION_END:
                             if (clientFrom.ProcessProfilingSessionCommand(clientFrom, cmd) == false)
                                 throw new Exception("Cannot process " + PpConverter.PpCommand2String(cmd.CommandType) + " command. Reason unknown");

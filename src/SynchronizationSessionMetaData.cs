@@ -7,7 +7,7 @@ namespace PortablePersonality.Service {
         private Client m_remoteClient;
         private List<ProfileInfo> m_listSentProfiles;
         private List<ProfileInfo> m_listReceivedProfiles;
-        private List<ProfileName> m_listRequestedProfiles;
+        private List<ProfileInfo> m_listRequestedProfiles;
 
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace PortablePersonality.Service {
             m_remoteClient = remoteClient;
             m_listSentProfiles = new List<ProfileInfo>();
             m_listReceivedProfiles = new List<ProfileInfo>();
-            m_listRequestedProfiles = new List<ProfileName>();
+            m_listRequestedProfiles = new List<ProfileInfo>();
 		}
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace PortablePersonality.Service {
             get { return m_listReceivedProfiles; }
         }
 
-        public List<ProfileName> RequestedProfiles {
+        public List<ProfileInfo> RequestedProfiles {
             get { return m_listRequestedProfiles; }
             // The setter can replace the whole list; a null value would make reads of this
             // property return null.

@@ -63,7 +63,7 @@ namespace PortablePersonality.Service.Installation
                 if (!TryGetSubKey(CurrentCtrlSet, "PortablePersonality", out ppRegKey))
                     ppRegKey = CurrentCtrlSet.CreateSubKey("PortablePersonality");
                 if (!TryGetSubKey(ppRegKey, "P2_Service", out serviceRegKey))
-                    serviceRegKey = ppRegKey.CreateSubKey("PP_Service");
+                    serviceRegKey = ppRegKey.CreateSubKey("P2_Service");
 
                 string strGUID = null;
                 if (!TryGetValue(serviceRegKey, "guid", out strGUID))
@@ -83,8 +83,9 @@ namespace PortablePersonality.Service.Installation
                 serviceRegKey.SetValue("Version", version);
                 Trace.WriteLine("Version = " + version);
 
+                // the service control manager writes the image path under the service's own key
                 string strCompilePath = null;
-                if ((strCompilePath = (string)serviceRegKey.GetValue("ImagePath")) == null)
+                if ((strCompilePath = (string)CurrentCtrlSet.OpenSubKey(this.serviceInstaller.ServiceName).GetValue("ImagePath")) == null)
                     throw new Exception("Service's Image Path cannot be retrieved from Registry");
 
                 FileInfo compileFi = new FileInfo(strCompilePath);
