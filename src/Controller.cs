@@ -1306,7 +1306,7 @@ namespace PortablePersonality.Service
             {
                 if (ProfileManager.Instance.TryGetAccountMemoryProfile(profileName, out profile))
                 {
-                    if (true == ProfileMerger.CreateCleanProfile(profile.Xml, out xmlProfile))
+                    if (true == ProfileMerger.CreateCleanProfile((XmlDocument)profile.Xml.Clone(), out xmlProfile))
                     {
                         CommandEncoder.Enc_SEND_CLEAN_PROFILE(ref xmlStream, new MemoryProfile(profileName, xmlProfile));
                         SendCmd(client, xmlStream, PpCommand.SEND_CLEAN_PROFILE);

@@ -216,7 +216,7 @@ namespace PortablePersonality.Service
             return RemoveSources(ref xmlProfile, remove2);
         }
         /// <summary>
-        /// Removes the sources whose GUIDs are listed, then strips their keys from every info "src"
+        /// Removes the sources whose GUIDs are listed, then strips their keys from every value "src"
         /// attribute. Returns the remaining sources in reverse document order, because they are
         /// taken from a stack.
         /// </summary>
@@ -272,8 +272,8 @@ namespace PortablePersonality.Service
         /// <returns>True if node has been removed, False if node has modified or is unchanged.</returns>
         private static bool RemoveSourcesRecursiveHelper(XmlNode pNode, string[] removeKeys)
         {
-            // if this node is not an info element, search its children
-            if (pNode.LocalName != "info")
+            // if this node is not a value element, search its children
+            if (pNode.LocalName != "value")
             {
                 for (int i = 0; i < pNode.ChildNodes.Count; ++i)
                 {

@@ -136,7 +136,7 @@ namespace PortablePersonality.Service.Installation
 
         private bool TryGetSubKey(RegistryKey parentKey, string subKeyName, out RegistryKey subKey)
         {
-            return null != (subKey = parentKey.OpenSubKey(subKeyName));
+            return null != (subKey = parentKey.OpenSubKey(subKeyName, true));
         }
 
         private bool TryGetValue(RegistryKey parentKey, string valueName, out string value)

@@ -21,8 +21,6 @@ namespace PortablePersonality.Protocol
         /// </summary>
         public static PpCommand RetrieveCommandType(byte[] wholeCommand)
         {
-            if (wholeCommand.Length < 6)
-                throw new PpCommandParserException("Command is shorter than its header.");
             return PpConverter.Byte2PpCommand(wholeCommand[5]);
         }
         #endregion Command Type
