@@ -55,7 +55,7 @@ namespace PortablePersonality.Service.Tests
             Guid provider = Guid.NewGuid();
             using (WireClient client = new WireClient())
             {
-                SendColorSession(client, provider, "cmduser1001");
+                ProfilingSessionTests.SendColorSession(client, provider, PpProfilingMode.UseNew, "cmduser1001", "red", "2", "blue", "5");
                 client.Send(PpCommand.SEND_PROFILE_INFO, (object)new DirtyProfileInfo[] { new DirtyProfileInfo("cmduser1001", new ProfileSource[0]) });
                 client.Send(PpCommand.REQ_CLIENT_INFO, (object)new string[] { "cmduser1001", "cmduser1002" });
 
@@ -105,7 +105,7 @@ namespace PortablePersonality.Service.Tests
             ServiceHost.StartTransport(ExecutionMode.LISTENING_ONLY);
             using (WireClient client = new WireClient())
             {
-                SendColorSession(client, Guid.NewGuid(), "cmduser1201");
+                ProfilingSessionTests.SendColorSession(client, Guid.NewGuid(), PpProfilingMode.UseNew, "cmduser1201", "red", "2", "blue", "5");
                 string first = null;
                 for (int i = 0; i < 2; i++)
                 {
@@ -155,23 +155,6 @@ namespace PortablePersonality.Service.Tests
                 client.Send(PpCommand.SEND_CLEAN_PROFILE, Guid.NewGuid(), "cmduser1302", "<pp><colors>");
                 Assert.True(client.WaitForClose(new List<Reply>()));
             }
-        }
-
-        /// <summary>
-        /// A profiling session of a colors list kept and sorted by name, with item c1 (red) sent
-        /// before item c2 (blue).
-        /// </summary>
-        private static void SendColorSession(WireClient client, Guid provider, string account)
-        {
-            client.Send(PpCommand.SEND_INITSESSION, provider, (int)PpProfilingMode.UseNew, account);
-            client.Send(PpCommand.SEND_LIST, "colors", new string[] { "name" }, new string[] { "name" }, "");
-            client.Send(PpCommand.SEND_ITEM, "c1", "colors");
-            client.Send(PpCommand.SEND_INFO, "name", "red", (int)PpMergeMode.UNSPECIFIED, "colors/c1");
-            client.Send(PpCommand.SEND_INFO, "size", "2", (int)PpMergeMode.OVERWRITE, "colors/c1");
-            client.Send(PpCommand.SEND_ITEM, "c2", "colors");
-            client.Send(PpCommand.SEND_INFO, "name", "blue", (int)PpMergeMode.UNSPECIFIED, "colors/c2");
-            client.Send(PpCommand.SEND_INFO, "size", "5", (int)PpMergeMode.OVERWRITE, "colors/c2");
-            client.Send(PpCommand.SEND_SESSION_END);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace PortablePersonality.Service.Tests
             Guid provider = Guid.NewGuid();
             using (WireClient client = new WireClient())
             {
-                SendColorSession(client, provider, mode, account, "2");
+                SendColorSession(client, provider, mode, account, "red", "2");
             }
 
             XmlDocument providerProfile = WaitForProfile(account + "_" + provider, "2");
@@ -50,7 +50,7 @@ namespace PortablePersonality.Service.Tests
 
             using (WireClient client = new WireClient())
             {
-                SendColorSession(client, provider, mode, account, "3");
+                SendColorSession(client, provider, mode, account, "red", "3");
             }
             WaitForProfile(account + "_" + provider, "3");
             WaitForProfile(account, "3");
@@ -132,16 +132,20 @@ namespace PortablePersonality.Service.Tests
         }
 
         /// <summary>
-        /// One session: a colors list keyed and sorted by name with one item c1 that holds the key
-        /// info name and the overwritten info size.
+        /// One session: a colors list keyed and sorted by name with the items c1, c2, ... in that
+        /// order, each holding the key info name and the overwritten info size.
         /// </summary>
-        private static void SendColorSession(WireClient client, Guid provider, PpProfilingMode mode, string account, string size)
+        internal static void SendColorSession(WireClient client, Guid provider, PpProfilingMode mode, string account, params string[] namesAndSizes)
         {
             client.Send(PpCommand.SEND_INITSESSION, provider, (int)mode, account);
             client.Send(PpCommand.SEND_LIST, "colors", new string[] { "name" }, new string[] { "name" }, "");
-            client.Send(PpCommand.SEND_ITEM, "c1", "colors");
-            client.Send(PpCommand.SEND_INFO, "name", "red", (int)PpMergeMode.UNSPECIFIED, "colors/c1");
-            client.Send(PpCommand.SEND_INFO, "size", size, (int)PpMergeMode.OVERWRITE, "colors/c1");
+            for (int i = 0; i < namesAndSizes.Length; i += 2)
+            {
+                string item = "c" + (i / 2 + 1);
+                client.Send(PpCommand.SEND_ITEM, item, "colors");
+                client.Send(PpCommand.SEND_INFO, "name", namesAndSizes[i], (int)PpMergeMode.UNSPECIFIED, "colors/" + item);
+                client.Send(PpCommand.SEND_INFO, "size", namesAndSizes[i + 1], (int)PpMergeMode.OVERWRITE, "colors/" + item);
+            }
             client.Send(PpCommand.SEND_SESSION_END);
         }
 
