@@ -279,6 +279,12 @@ namespace PortablePersonality.Service
                 m_client.AddWarning("Invalid merge mode of Info Node \"" + parent + PpProtocolCodec.SeperatorForParents + id + "\" was corrected to default merge mode " + Config.DefaultMergeMode);
             }
 
+            // if this node has no parent, than its parent is the content root
+            parent = parent.Length == 0 ? CONTENT_ROOT_NODE_ID : CONTENT_ROOT_NODE_ID + PpProtocolCodec.SeperatorForParents + parent;
+
+            // close the open nodes up to the parent, so the merge keys below are those of the node that contains this info
+            if (!this.CloseOpenNodes(parent))
+                return false;
 
             // check merge keys of last containing item (if last containing node was a list than no merge-keys are allowed at all)
             string[] arrMergeKeys = null;
@@ -325,10 +331,6 @@ namespace PortablePersonality.Service
                     this.m_client.AddWarning("Changing merge mode of key info node from " + (PpMergeMode)mergeMode + " to " + Config.MergeKeyMode);
                     mergeMode = (int)Config.MergeKeyMode;
                 }
-
-
-            // if this node has no parent, than its parent is the content root
-            parent = parent.Length == 0 ? CONTENT_ROOT_NODE_ID : CONTENT_ROOT_NODE_ID + PpProtocolCodec.SeperatorForParents + parent;
 
             // create the node and subnodes until we have all parent nodes available
             if (!this.CreateXmlNode("info", id, parent))

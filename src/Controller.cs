@@ -685,6 +685,7 @@ namespace PortablePersonality.Service
                 catch (XmlException ex)
                 {
                 string strWarning = ex.Message;
+                    clientFrom.AddWarning(strWarning);
                     DisconnectClient(clientFrom.ID, true);
                     return;
                 }

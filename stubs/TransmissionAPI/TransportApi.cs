@@ -50,7 +50,6 @@ namespace PortablePersonality.TransmissionAPI
         /// </summary>
         private object m_stateLock = new object();
 
-        private DirectoryInfo m_componentsDir = null;
         private TcpListener m_listener = null;
         private ExecutionMode m_executionMode = ExecutionMode.LISTENING_ONLY;
         private List<Device> m_devices = new List<Device>();
@@ -69,12 +68,11 @@ namespace PortablePersonality.TransmissionAPI
 
         #region Public methods
         /// <summary>
-        /// Remembers the folder of the transmission components; the loopback transport needs
+        /// Takes the folder of the transmission components; the loopback transport needs
         /// nothing from it.
         /// </summary>
         public void Init(DirectoryInfo componentsDir)
         {
-            m_componentsDir = componentsDir;
         }
 
         /// <summary>

@@ -14,6 +14,8 @@ namespace PortablePersonality.Service.Tests
     /// </summary>
     public class ProfileFolderTests
     {
+        private const string Color = "/root/list/info[@id='color']/value";
+
         [Fact]
         public void WatchedFolderLoadsReloadsAndDropsProfiles()
         {
@@ -26,16 +28,16 @@ namespace PortablePersonality.Service.Tests
                 string staging = Path.Combine(ServiceHost.NewFolder("staging"), "folderwatch01.xml");
                 File.WriteAllText(staging, Profile("red"));
                 File.Move(staging, first);
-                Assert.True(ServiceHost.WaitFor(() => ColorOf(client, "folderwatch01") == "red"));
+                Assert.True(ServiceHost.WaitFor(() => ValueOf(client, Color, "folderwatch01") == "red"));
 
                 // New content replacing the file through a temporary sibling is reloaded.
                 File.WriteAllText(first + ".tmp", Profile("blue"));
                 File.Replace(first + ".tmp", first, null);
-                Assert.True(ServiceHost.WaitFor(() => ColorOf(client, "folderwatch01") == "blue"));
+                Assert.True(ServiceHost.WaitFor(() => ValueOf(client, Color, "folderwatch01") == "blue"));
 
                 // The renamed file is loaded under its new account name.
                 File.Move(first, renamed);
-                Assert.True(ServiceHost.WaitFor(() => ColorOf(client, "folderwatch02") == "blue"));
+                Assert.True(ServiceHost.WaitFor(() => ValueOf(client, Color, "folderwatch02") == "blue"));
                 Assert.True(ServiceHost.WaitFor(() => HasFileEntry("folderwatch02")));
 
                 // A deleted file's entry is dropped.
@@ -52,10 +54,10 @@ namespace PortablePersonality.Service.Tests
         }
 
         /// <summary>
-        /// The color of the account's profile as the service sends it on request; null when it
-        /// has no such profile.
+        /// The value at the path in the account's profile as the service sends it on request; null
+        /// when it has no such profile.
         /// </summary>
-        private static string ColorOf(WireClient client, string account)
+        internal static string ValueOf(WireClient client, string path, string account)
         {
             client.Send(PpCommand.REQ_PROFILE, (object)new DirtyProfileInfo[] { new DirtyProfileInfo(account, new ProfileSource[0]) });
             Reply reply = client.Receive(PpCommand.SEND_PROFILE);
@@ -65,11 +67,11 @@ namespace PortablePersonality.Service.Tests
                 return null;
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
-            XmlNode value = doc.SelectSingleNode("/root/list/info[@id='color']/value");
+            XmlNode value = doc.SelectSingleNode(path);
             return value == null ? null : value.InnerText;
         }
 
-        private static bool HasFileEntry(string account)
+        internal static bool HasFileEntry(string account)
         {
             return ProfileManager.Instance.AccountProfiles.Any(profile => profile.AccountName == account);
         }

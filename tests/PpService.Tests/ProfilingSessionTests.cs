@@ -18,7 +18,9 @@ namespace PortablePersonality.Service.Tests
 
         /// <summary>
         /// A first session writes the provider and the account profile; a second session of the
-        /// same provider, in either profiling mode, brings its changed value into both.
+        /// same provider, in either profiling mode, brings its changed value into both, its new
+        /// version into the profile info and an event to the listeners, and leaves the account
+        /// file free for an outside edit.
         /// </summary>
         [Theory]
         [InlineData(PpProfilingMode.UseOldButUpdateWithNew, "profilerold01")]
@@ -48,12 +50,30 @@ namespace PortablePersonality.Service.Tests
             Assert.Equal(Config.Instance.ServiceGuid, new Guid(accountProfile.SelectSingleNode("/root/sources/src").InnerText));
             Assert.Equal("red", accountProfile.SelectSingleNode(Size + "/../info[@id='name']/value").InnerText);
 
+            using (WireClient listener = SynchronizationTests.Listen(1))
             using (WireClient client = new WireClient())
             {
                 SendColorSession(client, provider, mode, account, "red", "3");
+                WaitForProfile(account + "_" + provider, "3");
+                accountProfile = WaitForProfile(account, "3");
+
+                Reply updated = listener.Receive(PpCommand.SEND_EVENT_PROFILE_UPDATED);
+                Assert.Equal(account, updated.ReadString());
+                updated.ReadClientInfo();
+                XmlDocument sent = new XmlDocument();
+                sent.LoadXml(updated.ReadString());
+                Assert.Equal("3", sent.SelectSingleNode(Size + "/value").InnerText);
+
+                client.Send(PpCommand.REQ_PROFILE_INFO, (object)new string[] { account });
+                ulong version = client.Receive(PpCommand.SEND_PROFILE_INFO).ReadProfileInfos()[account][Config.Instance.ServiceGuid];
+                Assert.Equal(accountProfile.SelectSingleNode("/root/sources/src/@ver").Value, version.ToString());
+
+                string path = Path.Combine(ServiceHost.ProfilesDir, account + ".xml");
+                accountProfile.SelectSingleNode(Size + "/value").InnerText = "4";
+                accountProfile.Save(path + ".tmp");
+                File.Replace(path + ".tmp", path, null);
+                Assert.True(ServiceHost.WaitFor(() => ProfileFolderTests.ValueOf(client, Size + "/value", account) == "4"));
             }
-            WaitForProfile(account + "_" + provider, "3");
-            WaitForProfile(account, "3");
         }
 
         /// <summary>
@@ -92,8 +112,9 @@ namespace PortablePersonality.Service.Tests
 
         /// <summary>
         /// Commands outside a session and a second session start are refused, an empty list, an
-        /// item under an item and a wrong merge mode of a key info are mended, and a parent that
-        /// does not exist ends the connection with all those messages.
+        /// item under an item and a wrong merge mode of a key info are mended, infos beside each
+        /// other in a list keep their merge modes, and a parent that does not exist ends the
+        /// connection with all those messages and its own.
         /// </summary>
         [Fact]
         public void InvalidNodesAreRefusedRemovedOrCorrected()
@@ -112,12 +133,18 @@ namespace PortablePersonality.Service.Tests
                 client.Send(PpCommand.SEND_INFO, "size", "2", (int)PpMergeMode.OVERWRITE, "colors/c1");
                 client.Send(PpCommand.SEND_ITEM, "inner", "colors/c1");
                 client.Send(PpCommand.SEND_INFO, "depth", "1", (int)PpMergeMode.UNSPECIFIED, "colors/c1/inner");
+                client.Send(PpCommand.SEND_LIST, "desktop", new string[0], new string[0], "");
+                client.Send(PpCommand.SEND_INFO, "theme", "dark", (int)PpMergeMode.OVERWRITE, "desktop");
+                client.Send(PpCommand.SEND_INFO, "width", "80", (int)PpMergeMode.MERGE_INTEGER, "desktop");
                 client.Send(PpCommand.SEND_SESSION_END);
 
                 XmlDocument profile = WaitForProfile("profilerrules01_" + provider, "2");
                 Assert.Null(profile.SelectSingleNode("//list[@id='empty']"));
                 Assert.Null(profile.SelectSingleNode("//item[@id='inner']"));
                 Assert.Equal("0", profile.SelectSingleNode(Size + "/../info[@id='name']").Attributes["mergemode"].Value);
+                // Each info directly in a list keeps its own merge mode.
+                Assert.Equal("1", profile.SelectSingleNode("//list[@id='desktop']/info[@id='theme']/@mergemode").Value);
+                Assert.Equal("5", profile.SelectSingleNode("//list[@id='desktop']/info[@id='width']/@mergemode").Value);
 
                 client.Send(PpCommand.SEND_INITSESSION, provider, (int)PpProfilingMode.UseNew, "profilerrules01");
                 client.Send(PpCommand.SEND_LIST, "late", new string[0], new string[0], "nowhere");
@@ -127,6 +154,8 @@ namespace PortablePersonality.Service.Tests
                 Assert.Contains("Warning: list node must have at least one child node. Removing node: <list id=\"empty\" />", message);
                 Assert.Contains("Warning: Changing merge mode of key info node from OVERWRITE to UNSPECIFIED", message);
                 Assert.Contains("Warning: Item Node's parent must be a list node", message);
+                Assert.DoesNotContain("from MERGE_INTEGER", message);
+                Assert.Contains("Warning: Specified parent \"profile/nowhere\" not found.", message);
                 Assert.True(client.WaitForClose(new List<Reply>()));
             }
         }

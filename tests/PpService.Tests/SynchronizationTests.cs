@@ -260,7 +260,7 @@ namespace PortablePersonality.Service.Tests
         /// Connects a client registered for the event types of the accounts (none: all), once the
         /// service has taken the registration.
         /// </summary>
-        private static WireClient Listen(int eventTypes, params string[] accounts)
+        internal static WireClient Listen(int eventTypes, params string[] accounts)
         {
             WireClient listener = new WireClient();
             listener.Send(PpCommand.SEND_REGISTER_PROFILE_LISTENER, eventTypes, accounts);
@@ -273,7 +273,7 @@ namespace PortablePersonality.Service.Tests
         /// Writes an account profile file into the profiles folder and waits until the service
         /// serves its profile info.
         /// </summary>
-        private static void WriteProfile(string account, string value, params ProfileSource[] sources)
+        internal static void WriteProfile(string account, string value, params ProfileSource[] sources)
         {
             string path = Path.Combine(ServiceHost.ProfilesDir, account + ".xml");
             File.WriteAllText(path + ".tmp", ProfileXml(value, sources));
@@ -291,7 +291,7 @@ namespace PortablePersonality.Service.Tests
         /// <summary>
         /// A profile document with one info per source, each holding the value from that source.
         /// </summary>
-        private static string ProfileXml(string value, params ProfileSource[] sources)
+        internal static string ProfileXml(string value, params ProfileSource[] sources)
         {
             StringBuilder sourceNodes = new StringBuilder();
             StringBuilder infoNodes = new StringBuilder();
