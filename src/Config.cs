@@ -405,10 +405,7 @@ namespace PortablePersonality.Service
             }
 
             // init account names
-            m_arrAccountNames = new P2UserAccount[] {
-                new P2UserAccount("alexsample", "to do"),
-                new P2UserAccount("chrisexample", "to do")
-        };
+            LoadAccounts();
         }
         #endregion
 

@@ -498,10 +498,13 @@ namespace PortablePersonality.Service
                         if (accountProfileInfo != null)
                         {
                             accountProfileInfo.RequestControl();
+                            // A new entry is registered while locked, so the watcher event from the
+                            // write below finds it.
+                            AddAccountProfileInfo(accountProfileInfo);
                             // The limit is 3000000 bytes. A larger file is moved to the
                             // invalid-profiles folder, and the in-memory profile is then written
                             // to a fresh file at the same path below.
-                            if (accountProfileInfo.FileInfo.Length > 3000000)//Backup if file bigger than 3MB
+                            if (accountProfileInfo.FileInfo.Exists && accountProfileInfo.FileInfo.Length > 3000000)//Backup if file bigger than 3MB
                             {
                                 Config.Instance.LogWarning("Backing up profile for account " + accountProfileInfo.AccountName + ". " + accountProfileInfo.FileInfo.FullName + " is bigger than 3MB and will be backed up and cleared.");
                                 // Back up
@@ -533,20 +536,29 @@ namespace PortablePersonality.Service
                                 break;
                             }
                         }
+                        accountProfile.Sources = XmlTools.RetrieveProfileSources(accountProfile.Xml);
 
                         if (accountProfileInfo != null)
                         {
                             XmlWriter accountWriter = XmlWriter.Create(accountProfileInfo.FileInfo.FullName, Config.Instance.XmlSettings);
                             accountProfile.Xml.Save(accountWriter);
                             accountWriter.Close();
+                            accountProfileInfo.FileInfo.Refresh();
+                            accountProfileInfo.LastUpdateByService = accountProfileInfo.FileInfo.LastWriteTime;
                         }
                     }
                     finally
                     {
-                        // Only the account memory profile is released here. The provider profile
-                        // lock is released in the outer finally block, on every path including
-                        // early returns.
+                        // The account memory profile and its file are released here. The provider
+                        // profile lock is released in the outer finally block, on every path
+                        // including early returns.
                         if (accountProfile != null) accountProfile.ReleaseControl();
+                        if (accountProfileInfo != null) accountProfileInfo.ReleaseControl();
+                    }
+
+                    if (OnProfileUpdated != null)
+                    {
+                        OnProfileUpdated(this, clientWhoUpdated, new ProfileInfo(accountProfile.AccountName), accountProfile);
                     }
                 }
 
@@ -602,9 +614,12 @@ namespace PortablePersonality.Service
                     if (localFile != null)
                     {
                         localFile.RequestControl();
+                        // A new entry is registered while locked, so the watcher event from the
+                        // write below finds it.
+                        AddAccountProfileInfo(localFile);
                         // Files over 3000000 bytes are moved aside. The merged profile is then
                         // written anew at the same path.
-                        if (localFile.FileInfo.Length > 3000000)//Backup if file bigger than 3MB
+                        if (localFile.FileInfo.Exists && localFile.FileInfo.Length > 3000000)//Backup if file bigger than 3MB
                         {
                             Config.Instance.LogWarning("Backing up profile for account " + localFile.AccountName + ". " + localFile.FileInfo.FullName + " is bigger than 3MB and will be backed up and cleared.");
                             // Back up
@@ -612,11 +627,12 @@ namespace PortablePersonality.Service
                         }
 
                     }
-                    // UpdateProfile may hand back a different object through the ref argument, so
-                    // the result is read from tmp rather than from fileProfile.
+                    // UpdateProfile merges into the object passed by ref and keeps it, so tmp and
+                    // fileProfile stay the same locked profile.
                     IMemoryProfile tmp = fileProfile;
                     ProfileMerger.UpdateProfile(newProfile, ref tmp, ref errorLogs);
                     newLocalProfile = tmp;
+                    fileProfile.Sources = XmlTools.RetrieveProfileSources(fileProfile.Xml);
 
 
                     if (localFile != null)
@@ -624,11 +640,13 @@ namespace PortablePersonality.Service
                         XmlWriter writer = XmlWriter.Create(localFile.FileInfo.FullName, Config.Instance.XmlSettings);
                         newLocalProfile.Xml.Save(writer);
                         writer.Close();
+                        localFile.FileInfo.Refresh();
+                        localFile.LastUpdateByService = localFile.FileInfo.LastWriteTime;
                     }
                 }
                 finally
                 {
-                    newLocalProfile.ReleaseControl();
+                    fileProfile.ReleaseControl();
                     if (localFile != null) localFile.ReleaseControl();
                 }
 

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using Microsoft.Win32;
 using PortablePersonality.TransmissionAPI;
 using PortablePersonality.TransmissionAPI.TransmissionComponent;
 using Xunit;
@@ -16,10 +17,15 @@ namespace PortablePersonality.Service.Tests
 {
     /// <summary>
     /// Runs the one PpService of this test run in a fresh working folder with its own registry
-    /// and event log folders, as the service runs when started from that folder.
+    /// (holding its associated accounts) and event log folders, as the service runs when started
+    /// from that folder.
     /// </summary>
     public static class ServiceHost
     {
+        /// <summary>
+        /// The "accounts" registry value the service finds at its start: pairs of name and password.
+        /// </summary>
+        public static readonly string[] StartAccounts = { "startuser01", "secret01" };
         private static readonly string s_baseDir;
         private static readonly int s_port;
         private static PpService s_service = null;
@@ -36,6 +42,8 @@ namespace PortablePersonality.Service.Tests
             probe.Stop();
             Environment.SetEnvironmentVariable("P2_TRANSPORT_PORT", s_port.ToString());
             Environment.CurrentDirectory = s_baseDir;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Config.RegistryKey))
+                key.SetValue("accounts", StartAccounts, RegistryValueKind.MultiString);
         }
 
         #region Properties

@@ -10,6 +10,7 @@ using System.Xml;
 using Microsoft.Win32;
 using PortablePersonality.Protocol;
 using PortablePersonality.Service.Installation;
+using PortablePersonality.TransmissionAPI.TransmissionComponent;
 using Xunit;
 
 namespace PortablePersonality.Service.Tests
@@ -101,6 +102,8 @@ namespace PortablePersonality.Service.Tests
             // The service runs in the test's folder and registry before its accounts are read.
             Assert.NotNull(ServiceHost.Service);
             P2UserAccount[] original = Config.Instance.AssociatedAccounts;
+            // The start read the accounts of the registry.
+            Assert.Equal(new P2UserAccount[] { new P2UserAccount(ServiceHost.StartAccounts[0], ServiceHost.StartAccounts[1]) }, original);
             List<P2UserAccount[]> changes = new List<P2UserAccount[]>();
             AccountNamesChangedHandler handler = (oldAccounts, newAccounts) => changes.Add(newAccounts);
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Config.RegistryKey, true))
@@ -140,6 +143,34 @@ namespace PortablePersonality.Service.Tests
                     ServiceHost.Invoke("OnCustomCommand", new object[] { 0 });
                     Assert.Empty(Config.Instance.AssociatedAccounts);
                     Assert.Equal(2, changes.Count);
+
+                    // An associated account held in memory only gets its file back on a
+                    // synchronization update; an account that is not associated does not.
+                    ServiceHost.StartTransport(ExecutionMode.LISTENING_ONLY);
+                    Guid desktop = Guid.NewGuid();
+                    string[] accounts = { "annasync001", "bertsync002" };
+                    foreach (string account in accounts)
+                    {
+                        SynchronizationTests.WriteProfile(account, "red", new ProfileSource(desktop, 5));
+                        File.Delete(Path.Combine(ServiceHost.ProfilesDir, account + ".xml"));
+                        Assert.True(ServiceHost.WaitFor(() => !ProfileFolderTests.HasFileEntry(account)));
+                    }
+                    key.SetValue("accounts", new string[] { accounts[0], "secret01" }, RegistryValueKind.MultiString);
+                    ServiceHost.Invoke("OnCustomCommand", new object[] { 0 });
+                    using (WireClient client = new WireClient())
+                    {
+                        client.Send(PpCommand.SEND_PROFILE_INFO, (object)accounts.Select(account =>
+                            new DirtyProfileInfo(account, new ProfileSource[] { new ProfileSource(desktop, 6) })).ToArray());
+                        Assert.Equal(PpCommand.REQ_PROFILE, client.Receive().Command);
+                        foreach (string account in accounts)
+                            client.Send(PpCommand.SEND_PROFILE, account, SynchronizationTests.ProfileXml("blue", new ProfileSource(desktop, 6)));
+                        Assert.True(ServiceHost.WaitFor(() => ProfileFolderTests.ValueOf(client, "/root/list/info/value", accounts[1]) == "blue"));
+                    }
+                    XmlDocument file = new XmlDocument();
+                    file.Load(Path.Combine(ServiceHost.ProfilesDir, accounts[0] + ".xml"));
+                    Assert.Equal("6", file.SelectSingleNode("/root/sources/src/@ver").Value);
+                    Assert.Equal("blue", file.SelectSingleNode("/root/list/info/value").InnerText);
+                    Assert.False(File.Exists(Path.Combine(ServiceHost.ProfilesDir, accounts[1] + ".xml")));
                 }
                 finally
                 {
