@@ -40,9 +40,10 @@ namespace PortablePersonality.Service
         }
 
         /// <summary>
-        /// Runs the service as a plain process: OnStart is called directly and the thread then
-        /// sleeps forever, so the service controller is never involved here. Stopping the process
-        /// is the only way out, and OnStop is not called on that path.
+        /// Started by the service control manager on Windows, the service is handed to it, which
+        /// calls OnStart and OnStop. Otherwise it runs as a plain process: OnStart is called
+        /// directly and the thread then sleeps forever. Stopping the process is the only way out,
+        /// and OnStop is not called on that path.
         /// </summary>
         static void Main()
         {
@@ -50,11 +51,19 @@ namespace PortablePersonality.Service
             {
                 PpService newService = new PpService();
 
-                // Call overriden OnStart() directly
-                newService.OnStart(new string[] { });
+                if (Config.PlatformID == System.PlatformID.Win32NT && !Environment.UserInteractive)
+                {
+                    // Report to the service control manager
+                    ServiceBase.Run(newService);
+                }
+                else
+                {
+                    // Call overriden OnStart() directly
+                    newService.OnStart(new string[] { });
 
-                // Wait
-                Thread.Sleep(Timeout.Infinite);
+                    // Wait
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
             catch (Exception ex)
             {
@@ -143,9 +152,10 @@ namespace PortablePersonality.Service
             }
             catch (Exception ex)
             {
-                // Any failure is logged and swallowed, so the service reports as started even when
-                // the transport is not running.
+                // Any failure is logged and passed on, so the start fails instead of reporting a
+                // service without its transport as running.
                 Config.Instance.LogError("Starting P2 Service failed:\n" + ex.ToString());
+                throw;
             }
         }
 

@@ -85,8 +85,13 @@ namespace PortablePersonality.Service.Installation
 
                 // the service control manager writes the image path under the service's own key
                 string strCompilePath = null;
-                if ((strCompilePath = (string)CurrentCtrlSet.OpenSubKey(this.serviceInstaller.ServiceName).GetValue("ImagePath")) == null)
+                RegistryKey scmRegKey = CurrentCtrlSet.OpenSubKey(this.serviceInstaller.ServiceName);
+                if ((strCompilePath = (string)scmRegKey.GetValue("ImagePath")) == null)
                     throw new Exception("Service's Image Path cannot be retrieved from Registry");
+                scmRegKey.Close();
+                serviceRegKey.Close();
+                ppRegKey.Close();
+                CurrentCtrlSet.Close();
 
                 FileInfo compileFi = new FileInfo(strCompilePath);
                 strCompilePath = compileFi.DirectoryName;
@@ -160,6 +165,8 @@ namespace PortablePersonality.Service.Installation
                 sources.Capacity = logKey.SubKeyCount;
                 sources.AddRange(others);
             }
+            if (logKey != null)
+                logKey.Close();
             return sources.ToArray();
         }
 
