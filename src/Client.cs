@@ -78,7 +78,7 @@ namespace PortablePersonality.Service
         {
             // Returns null, not an empty array, when the queue is empty. Callers must check
             // ErrorCount first or handle null.
-            get { return (m_errorQ.Count == 0) ? null : m_errorQ.ToArray(); }
+            get { lock (m_errorQ) return (m_errorQ.Count == 0) ? null : m_errorQ.ToArray(); }
         }
 
         public Device Device
@@ -161,11 +161,14 @@ namespace PortablePersonality.Service
                 // Abort if no error is in Q
                 if (ErrorCount > 0)
                 {
-                    // Create a string from all Errors in Queue
-                    string errorMsg = String.Join("\n", Errors);
-
-                    // CLEAR ERROR Q
-                    m_errorQ.Clear();
+                    // Create a string from all Errors in Queue and CLEAR ERROR Q, in one step so
+                    // that no error added meanwhile is cleared unsent
+                    string errorMsg;
+                    lock (m_errorQ)
+                    {
+                        errorMsg = String.Join("\n", Errors);
+                        m_errorQ.Clear();
+                    }
 
                     // Send error message string back to client
                     Config.Instance.Log("Send errors to " + this.ToString() + ": " + errorMsg);
@@ -221,14 +224,16 @@ namespace PortablePersonality.Service
         {
             // The "Error: " and "Warning: " prefixes let the receiver tell the two kinds apart
             // within the single combined message.
-            m_errorQ.Enqueue("Error: " + errorMsg);
+            lock (m_errorQ)
+                m_errorQ.Enqueue("Error: " + errorMsg);
         }
 
         public void AddError(string[] errorMsg)
         {
             // A null array throws NullReferenceException before anything is queued.
-            foreach (string s in errorMsg)
-                m_errorQ.Enqueue("Error: " + s);
+            lock (m_errorQ)
+                foreach (string s in errorMsg)
+                    m_errorQ.Enqueue("Error: " + s);
         }
 
         /// <summary>
@@ -237,13 +242,15 @@ namespace PortablePersonality.Service
         /// <param name="warningMsg">Message to be queued</param>
         public void AddWarning(string warningMsg)
         {
-            m_errorQ.Enqueue("Warning: " + warningMsg);
+            lock (m_errorQ)
+                m_errorQ.Enqueue("Warning: " + warningMsg);
         }
 
         public void AddWarning(string[] warningMsg)
         {
-            foreach (string s in warningMsg)
-                m_errorQ.Enqueue("Warning: " + s);
+            lock (m_errorQ)
+                foreach (string s in warningMsg)
+                    m_errorQ.Enqueue("Warning: " + s);
         }
 
         #endregion Methods

@@ -35,12 +35,15 @@ namespace PortablePersonality.Service
 
         public Command GetNextCommand()
         {
-            // Returns null rather than throwing when the queue is empty.
-            return (CommandCount == 0) ? null : m_commandQ.Dequeue();
+            // Returns null rather than throwing when the queue is empty. The queue is locked, as
+            // the receive thread fills it while a worker thread empties it.
+            lock (m_commandQ)
+                return (CommandCount == 0) ? null : m_commandQ.Dequeue();
         }
         public void ClearCommandQueue()
         {
-            m_commandQ.Clear();
+            lock (m_commandQ)
+                m_commandQ.Clear();
         }
 
         public void ClearByteBuffer()
@@ -117,7 +120,8 @@ namespace PortablePersonality.Service
                 // The command is built from the buffer at the current position, before the
                 // position moves past the payload.
                 Command cmd = new Command(ppCmd, m_arrByteBuffer.DataBuffer, m_arrByteBuffer.Position, cmdPPLen);
-                m_commandQ.Enqueue(cmd);
+                lock (m_commandQ)
+                    m_commandQ.Enqueue(cmd);
                 m_arrByteBuffer.Position += cmdPPLen;
                 ++nNewCommands;
             }
@@ -144,7 +148,8 @@ namespace PortablePersonality.Service
         {
             get
             {
-                return m_commandQ.ToArray();
+                lock (m_commandQ)
+                    return m_commandQ.ToArray();
             }
         }
 

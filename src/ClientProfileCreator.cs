@@ -80,6 +80,8 @@ namespace PortablePersonality.Service
                         return this.RecvCmd_SendInitSession(command);
 
                     case PpCommand.SEND_SESSION_END:
+                        if (!this.m_bSessionOpen)
+                            return false;
                         this.m_bSessionOpen = false;
                         return this.RecvCmd_SendEndSession(command);
 
@@ -130,6 +132,8 @@ namespace PortablePersonality.Service
 
             this.m_currentElem = contentroot;  // current node is the root node
 
+            // the content root is the only open node of a new session
+            this.m_idStack.Clear();
             this.m_idStack.Push(CONTENT_ROOT_NODE_ID);
 
             // the mergeKeys stack always has at least one stack element "null" so we now no keys exist, but we still have to watch out for duplicate nodes in the root
@@ -319,18 +323,6 @@ namespace PortablePersonality.Service
                         break;
                     }
             }
-            else
-                if (mergeMode != (int)Config.MergeKeyMode)
-                {
-                    if (Config.AbortOnError)
-                    {
-                        String msg = "Info nodes which are merge keys must always have merge mode " + Config.MergeKeyMode;
-                        m_client.AddError(msg);
-                        throw new XmlException(msg);
-                    }
-                    this.m_client.AddWarning("Changing merge mode of key info node from " + (PpMergeMode)mergeMode + " to " + Config.MergeKeyMode);
-                    mergeMode = (int)Config.MergeKeyMode;
-                }
 
             // create the node and subnodes until we have all parent nodes available
             if (!this.CreateXmlNode("info", id, parent))

@@ -162,12 +162,20 @@ namespace PortablePersonality.Service
                         ProfileManager.Instance.RemoveAccountMemoryProfile(accountName);
                     }
                 }
+                // the session ends with the client
+                m_dictSyncSession.Remove(client.ID);
             }
-            // no need to remove the client from events any more, due to the account name based list.
-            // the clients hold as account name their guid. If that guid will be deleted
-            // and another client uses that guid, the client will be add again.
-            // If you are interested in events of another client, just query the corrisponding
-            // profile and the event listener will be add again to that client.
+
+            // remove the client from the event listeners, so no event is sent to a gone client
+            m_listEventListener_ProfileUpdated_All.Remove(client);
+            m_listEventListener_ProfileDistributed_All.Remove(client);
+            m_listEventListener_Synchronized_All.Remove(client);
+            foreach (List<Client> listClients in m_dictEventListener_ProfileUpdated_Specific.Values)
+                listClients.Remove(client);
+            foreach (List<Client> listClients in m_dictEventListener_ProfileDistributed_Specific.Values)
+                listClients.Remove(client);
+            foreach (List<Client> listClients in m_dictEventListener_Synchronized_Specific.Values)
+                listClients.Remove(client);
         }
 
         private void UpdateAccountInfo(Client client, ProfileInfo[] arrProfileInfo)
@@ -285,7 +293,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_ProfileUpdated_Specific.TryGetValue(requestedAccountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (listClients.Contains(client) == false)
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -300,7 +309,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_ProfileDistributed_Specific.TryGetValue(requestedAccountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (listClients.Contains(client) == false)
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -315,7 +325,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_Synchronized_Specific.TryGetValue(requestedAccountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (listClients.Contains(client) == false)
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -842,7 +853,7 @@ namespace PortablePersonality.Service
                     }
                     else
                     {
-                        sessionData.ReceivedProfiles.Add(profile.AccountName);
+                        sessionData.AddReceivedProfile(profile.AccountName);
                         if (null != OnProfileReceived)
                             OnProfileReceived(this, new ProfileInfo(profile.AccountName), client);
                     }

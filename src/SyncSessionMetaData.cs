@@ -100,9 +100,10 @@ namespace PortablePersonality.Service
         /// <returns>true, when all requested profiles have already arrived, false otherwise</returns>
         private bool CheckHaveAllRequestedProfilesArrived()
         {
-            // This count comparison is a fast reject only. Because received and unavailable are
-            // disjoint, their counts can be added together.
-            if (m_listRequestedProfiles.Count != m_listReceivedProfiles.Count + m_listUnavailableProfiles.Count)
+            // This count comparison is a fast reject only: fewer received and unavailable accounts
+            // than requested ones cannot hold them all. Accounts that were not requested may arrive
+            // as well, so more is no reject.
+            if (m_listRequestedProfiles.Count > m_listReceivedProfiles.Count + m_listUnavailableProfiles.Count)
                 return false;
 
             // The loop casts each entry to DirtyProfileInfo, so any other IDirtyProfileInfo

@@ -175,7 +175,7 @@ namespace PortablePersonality.Service.Tests
         /// <summary>
         /// Collects what is traced while it is listening.
         /// </summary>
-        private sealed class LogCapture : TraceListener
+        internal sealed class LogCapture : TraceListener
         {
             private StringBuilder m_text = new StringBuilder();
 

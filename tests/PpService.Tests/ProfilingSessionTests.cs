@@ -113,7 +113,7 @@ namespace PortablePersonality.Service.Tests
         /// <summary>
         /// Commands outside a session and a second session start are refused, an empty list, an
         /// item under an item and a wrong merge mode of a key info are mended, infos beside each
-        /// other in a list keep their merge modes, and a parent that does not exist ends the
+        /// other in a list or at the top keep their merge modes, and a parent that does not exist ends the
         /// connection with all those messages and its own.
         /// </summary>
         [Fact]
@@ -136,15 +136,17 @@ namespace PortablePersonality.Service.Tests
                 client.Send(PpCommand.SEND_LIST, "desktop", new string[0], new string[0], "");
                 client.Send(PpCommand.SEND_INFO, "theme", "dark", (int)PpMergeMode.OVERWRITE, "desktop");
                 client.Send(PpCommand.SEND_INFO, "width", "80", (int)PpMergeMode.MERGE_INTEGER, "desktop");
+                client.Send(PpCommand.SEND_INFO, "volume", "7", (int)PpMergeMode.OVERWRITE, "");
                 client.Send(PpCommand.SEND_SESSION_END);
 
                 XmlDocument profile = WaitForProfile("profilerrules01_" + provider, "2");
                 Assert.Null(profile.SelectSingleNode("//list[@id='empty']"));
                 Assert.Null(profile.SelectSingleNode("//item[@id='inner']"));
                 Assert.Equal("0", profile.SelectSingleNode(Size + "/../info[@id='name']").Attributes["mergemode"].Value);
-                // Each info directly in a list keeps its own merge mode.
+                // Each info directly in a list, the content root too, keeps its own merge mode.
                 Assert.Equal("1", profile.SelectSingleNode("//list[@id='desktop']/info[@id='theme']/@mergemode").Value);
                 Assert.Equal("5", profile.SelectSingleNode("//list[@id='desktop']/info[@id='width']/@mergemode").Value);
+                Assert.Equal("1", profile.SelectSingleNode("/root/list[@id='profile']/info[@id='volume']/@mergemode").Value);
 
                 client.Send(PpCommand.SEND_INITSESSION, provider, (int)PpProfilingMode.UseNew, "profilerrules01");
                 client.Send(PpCommand.SEND_LIST, "late", new string[0], new string[0], "nowhere");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -104,6 +105,8 @@ namespace PortablePersonality.Service.Tests
                 Assert.Equal(new string[] { "syncuser0601" }, requested.Keys);
                 Assert.Equal(6UL, requested["syncuser0601"][s_desktop]);
 
+                // a profile the service did not ask for does not hold up the end of its turn
+                client.Send(PpCommand.SEND_PROFILE, "syncuser0603", "");
                 client.Send(PpCommand.SEND_PROFILE, "syncuser0601", ProfileXml("blue", new ProfileSource(s_desktop, 6)));
                 Assert.Equal(PpCommand.SEND_DONE, client.Receive().Command);
                 XmlDocument file = new XmlDocument();
@@ -155,7 +158,7 @@ namespace PortablePersonality.Service.Tests
 
         /// <summary>
         /// Listeners get the events of the types and accounts they registered for, naming the
-        /// account and the client.
+        /// account and the client, until they are gone.
         /// </summary>
         [Fact]
         public void ListenersReceiveTheirProfileEvents()
@@ -201,6 +204,30 @@ namespace PortablePersonality.Service.Tests
                 Assert.Equal(clientGuid, reply.ReadClientInfo().Value);
                 Assert.Equal("syncuser0801", reply.ReadString());
                 Assert.Equal(PpCommand.SEND_EVENT_SYNCHRONIZED, all.Receive().Command);
+            }
+
+            // listeners that are gone get no more events
+            CommandTests.LogCapture log = new CommandTests.LogCapture();
+            Trace.Listeners.Add(log);
+            try
+            {
+                using (WireClient client = new WireClient())
+                {
+                    Assert.True(ServiceHost.WaitFor(() =>
+                    {
+                        int start = log.Text.Length;
+                        client.Send(PpCommand.SEND_INITSESSION, clientGuid, 0, "syncuser0801");
+                        client.Send(PpCommand.SEND_INFO, "color", "green" + start, 1, "");
+                        client.Send(PpCommand.SEND_SESSION_END);
+                        client.Send(PpCommand.REQ_PROFILE_INFO, (object)new string[] { Nobody });
+                        client.Receive(PpCommand.SEND_PROFILE_INFO);
+                        return !log.Text.Substring(start).Contains("SEND_EVENT_PROFILE_UPDATED sent to");
+                    }));
+                }
+            }
+            finally
+            {
+                Trace.Listeners.Remove(log);
             }
         }
 
