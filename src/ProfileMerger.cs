@@ -168,7 +168,7 @@ namespace PortablePersonality.Service
 
         public static bool RemoveDuplicateNodes(ref XmlNode xmlNode, Dictionary<string, Guid> leftOpSources, ref Dictionary<Guid, string> rightOpAndResultSources, ref List<string> errorMsg)
         {
-            return MergeNodes(null, ref xmlNode, PpXmlProcessingMode.MERGE_DUPLICATE_KEYS, leftOpSources, ref rightOpAndResultSources, ref errorMsg);
+            return MergeListNodes(null, ref xmlNode, PpXmlProcessingMode.MERGE_DUPLICATE_KEYS, leftOpSources, ref rightOpAndResultSources, ref errorMsg);
         }
 
         public static bool ValidateAndRepairProfile(ref XmlDocument xmlProfile, ref List<string> errorMsg)
@@ -429,9 +429,11 @@ namespace PortablePersonality.Service
                 // elements must have an id attribute
                 if (!XmlTools.HasAttribute(cur1, "id"))
                 {
-                    // Children without an id are removed from the left operand before matching;
-                    // the loop still goes on to use cur1.
+                    // Children without an id are removed from the left operand and not matched;
+                    // the next child has moved into this index.
                     XmlTools.RemoveNode(cur1);
+                    i--;
+                    continue;
                 }
 
                 // check for item nodes predecessing finding an info node matching the merge key:
@@ -441,7 +443,8 @@ namespace PortablePersonality.Service
                     if (leftOpKeys[1] == null)
                     {
                         XmlTools.RemoveNode(cur1);
-                        length--;
+                        i--;
+                        continue;
                     }
                 }
 
@@ -457,6 +460,8 @@ namespace PortablePersonality.Service
                         if (!XmlTools.HasAttribute(cur2, "id"))
                         {
                             XmlTools.RemoveNode(cur2);
+                            j--;
+                            length--;
                             continue;
                         }
                         if (cur2.Name == cur1.Name && cur2.Attributes["id"].Value ==
@@ -532,8 +537,9 @@ namespace PortablePersonality.Service
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        errorMsg.Add(e.Message);
                     }
                 }
 
@@ -672,8 +678,9 @@ namespace PortablePersonality.Service
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        errorMsg.Add(e.Message);
                     }
                 }
 
@@ -873,11 +880,13 @@ namespace PortablePersonality.Service
 
                 rightOpAndResult = resultCopy;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 // On any failure, the keys added to the dictionary during this call are taken back
-                // out, so a later call does not reuse keys that never reached the document; the
-                // method still returns true.
+                // out, so a later call does not reuse keys that never reached the document. The
+                // failure is reported; true keeps the caller from appending the left node beside
+                // the right one with the same id.
+                errorMsg.Add("Info nodes " + leftOp.Attributes["id"].Value + " could not be merged: " + e.Message);
                 foreach (Guid guid_i in newSources)
                 {
                     rightOpAndResultSources.Remove(guid_i);
@@ -956,8 +965,8 @@ namespace PortablePersonality.Service
                     case PpMergeMode.MERGE_MIN:
                     case PpMergeMode.MERGE_MULTIPLY:
                     case PpMergeMode.MERGE_MAX:
-                        // right op value string contains a '.' (value represents float)
-                        if (-1 != rightOpValueStr.IndexOf(".") || -1 != rightOpValueStr.IndexOf("."))
+                        // either value string contains a '.' (value represents float)
+                        if (-1 != rightOpValueStr.IndexOf(".") || -1 != leftOpValueStr.IndexOf("."))
                         {
                             isFloatValue = true;
                             rightOpValue_f = double.Parse(rightOpValueStr);
@@ -1198,8 +1207,8 @@ namespace PortablePersonality.Service
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MULTIPLY)
                     {
-                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d * rightOpValue_f) :
-                            String.Format("{0}", leftOpValue_i * rightOpValue_i);
+                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d / rightOpValue_f) :
+                            String.Format("{0}", leftOpValue_i / rightOpValue_i);
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MIN)
                     {
@@ -1266,9 +1275,9 @@ namespace PortablePersonality.Service
         private static bool ValidateAndRepairListNode(ref XmlNode listNode,
             ref Dictionary<string, Guid> dictSources, ref List<string> errorMsg)
         {
-            // This replaces the caller's message list, so messages collected before this call are
-            // dropped.
-            errorMsg = new List<string>();
+            // Messages collected before this call, from the sources or an outer list, are kept.
+            if (errorMsg == null)
+                errorMsg = new List<string>();
 
             if (listNode.Name != "list")
             {
@@ -1340,7 +1349,7 @@ namespace PortablePersonality.Service
                                 dictSources2.Add(item.Value, item.Key);
                             }
                             AddNodes(listNode.ChildNodes[i], ref source1, ref dictSources2, ref errorMsg);
-                            listNode.ReplaceChild(source1, listNode.ChildNodes[i]);
+                            listNode.ReplaceChild(source1, listNode.ChildNodes[firstNodeBehindIndex]);
                         }
                         else
                         {
@@ -1454,7 +1463,7 @@ namespace PortablePersonality.Service
                                     dictSources2.Add(item.Value, item.Key);
                                 }
                                 AddNodes(itemNode.ChildNodes[i], ref source1, ref dictSources2, ref errorMsg);
-                                itemNode.ReplaceChild(source1, itemNode.ChildNodes[i]);
+                                itemNode.ReplaceChild(source1, itemNode.ChildNodes[firstNodeBehindIndex]);
                             }
                             else
                             {
@@ -1590,10 +1599,11 @@ namespace PortablePersonality.Service
 
             if (sourcesNode.HasChildNodes)
             {
-                // Invalid src entries are removed while the loop is still running over the child
-                // list, so the entry after a removed one may not be checked.
-                foreach (XmlNode source in sourcesNode.ChildNodes)
+                // The entries are checked from the last one, so removing an invalid entry does not
+                // move an entry that is still to be checked.
+                for (int i = sourcesNode.ChildNodes.Count - 1; i >= 0; i--)
                 {
+                    XmlNode source = sourcesNode.ChildNodes[i];
                     if (!source.Name.Equals("src"))
                     {
                         errorMsg.Add("Sources contributer node must be named \"src\": " + source.InnerXml);
@@ -1709,9 +1719,9 @@ namespace PortablePersonality.Service
             {
                 foreach (XmlNode valueNodeCopy in xmlNode.ChildNodes)
                 {
-                    // AppendChild takes each value node out of the dirty info node while the loop
-                    // runs over its children, so some value nodes may not be moved.
-                    cleanNode.AppendChild(valueNodeCopy);
+                    // A copy is appended, so the dirty info node keeps its children while the
+                    // loop runs over them.
+                    cleanNode.AppendChild(valueNodeCopy.Clone());
                 }
             }
 
@@ -1778,9 +1788,11 @@ namespace PortablePersonality.Service
 
                 Array.Sort(temp, comp);
 
-                // The children were copied to an array first, because RemoveAll clears the live
-                // child list before they are appended again in sorted order.
-                xmlNode.RemoveAll();
+                // The children were copied to an array first, because they are removed from the
+                // live child list before they are appended again in sorted order; the list's
+                // attributes stay.
+                while (xmlNode.HasChildNodes)
+                    xmlNode.RemoveChild(xmlNode.FirstChild);
 
                 foreach (XmlNode curChildNode in temp)
                 {

@@ -97,7 +97,8 @@ namespace PortablePersonality.Service.Tests
 
         /// <summary>
         /// The clean profile of an account holds its nodes named by their ids, with the items of a
-        /// list in the order of its sort key, and asking again gives the same profile.
+        /// list in the order of its sort key and every value of an info, and asking again gives the
+        /// same profile; the dirty profile it is made from keeps its lists' attributes.
         /// </summary>
         [Fact]
         public void ReqCleanProfileSendsSortedCleanProfile()
@@ -106,6 +107,13 @@ namespace PortablePersonality.Service.Tests
             using (WireClient client = new WireClient())
             {
                 ProfilingSessionTests.SendColorSession(client, Guid.NewGuid(), PpProfilingMode.UseNew, "cmduser1201", "red", "2", "blue", "5");
+                foreach (string theme in new string[] { "dark", "light" })
+                {
+                    client.Send(PpCommand.SEND_INITSESSION, Guid.NewGuid(), (int)PpProfilingMode.UseNew, "cmduser1201");
+                    client.Send(PpCommand.SEND_LIST, "desktop", new string[0], new string[0], "");
+                    client.Send(PpCommand.SEND_INFO, "theme", theme, (int)PpMergeMode.MERGE_TEST, "desktop");
+                    client.Send(PpCommand.SEND_SESSION_END);
+                }
                 string first = null;
                 for (int i = 0; i < 2; i++)
                 {
@@ -122,10 +130,16 @@ namespace PortablePersonality.Service.Tests
                     Assert.Equal("5", items[0].SelectSingleNode("size/value").InnerText);
                     Assert.Equal("c1", items[1].Name);
                     Assert.Equal("red", items[1].SelectSingleNode("name/value").InnerText);
+                    Assert.Equal(2, clean.SelectNodes("/pp/desktop/theme/value").Count);
                     if (first != null)
                         Assert.Equal(first, xml);
                     first = xml;
                 }
+                DirtyMemoryProfile profile;
+                XmlDocument dirty, cleanXml;
+                Assert.True(ProfileManager.Instance.TryGetAccountMemoryProfile("cmduser1201", out profile));
+                Assert.True(ProfileMerger.CreateCleanProfile(dirty = (XmlDocument)profile.Xml.Clone(), out cleanXml));
+                Assert.Equal("name", dirty.SelectSingleNode("//list[@id='colors']/@sort").Value);
             }
         }
 

@@ -22,6 +22,7 @@ namespace PortablePersonality.Service.Tests
         [Theory]
         [InlineData(PpMergeMode.OVERWRITE, "7", "3", true, "7[1]")]
         [InlineData(PpMergeMode.MERGE_INTEGER, "2", "3", true, "5[1]")]
+        [InlineData(PpMergeMode.MERGE_INTEGER, "2.5", "3", true, "5.5[1]")]
         [InlineData(PpMergeMode.MERGE_MULTIPLY, "2", "3", true, "6[1]")]
         [InlineData(PpMergeMode.MERGE_ENABLED, "true", "false", true, "False[1]")]
         [InlineData(PpMergeMode.MERGE_DISABLED, "true", "false", true, "True[1]")]
@@ -42,7 +43,8 @@ namespace PortablePersonality.Service.Tests
 
         /// <summary>
         /// Differing values of a test info are a conflict and both stay; differing values of a key
-        /// info stop that info's merge and leave the result as it was.
+        /// info stop that info's merge, leave the result as it was and are reported. Duplicate
+        /// removal keeps one of two equal infos.
         /// </summary>
         [Fact]
         public void KeyAndTestConflictsAreNotCombined()
@@ -55,6 +57,12 @@ namespace PortablePersonality.Service.Tests
 
             Assert.Equal("old[1] new[1]", Values(result, "test"));
             Assert.Equal("old[1]", Values(result, "key"));
+            Assert.Single(errors);
+
+            XmlNode list = Profile(s_first, Info("opt", PpMergeMode.OVERWRITE, "on") + Info("opt", PpMergeMode.OVERWRITE, "on")).DocumentElement.LastChild;
+            Dictionary<Guid, string> keys = new Dictionary<Guid, string> { { s_first, "1" } };
+            Assert.True(ProfileMerger.RemoveDuplicateNodes(ref list, new Dictionary<string, Guid> { { "1", s_first } }, ref keys, ref errors));
+            Assert.Equal("on[1]", Values(list.OwnerDocument, "opt"));
         }
 
         /// <summary>
@@ -64,19 +72,22 @@ namespace PortablePersonality.Service.Tests
         [Fact]
         public void SubtractProfilesGivesTheChangeThatAddProfilesApplies()
         {
-            string older = Info("count", PpMergeMode.MERGE_INTEGER, "3") + Info("color", PpMergeMode.OVERWRITE, "red");
-            XmlDocument newer = Profile(s_first, Info("count", PpMergeMode.MERGE_INTEGER, "5") + Info("color", PpMergeMode.OVERWRITE, "blue"));
+            string older = Info("count", PpMergeMode.MERGE_INTEGER, "3") + Info("color", PpMergeMode.OVERWRITE, "red") + Info("scale", PpMergeMode.MERGE_MULTIPLY, "2");
+            XmlDocument newer = Profile(s_first, Info("count", PpMergeMode.MERGE_INTEGER, "5") + Info("color", PpMergeMode.OVERWRITE, "blue") +
+                Info("scale", PpMergeMode.MERGE_MULTIPLY, "6"));
             XmlDocument change = Profile(s_first, older);
             List<string> errors = new List<string>();
 
             Assert.True(ProfileMerger.SubtractProfiles(newer, ref change, ref errors));
             Assert.Equal("2[1]", Values(change, "count"));
             Assert.Equal("blue[1]", Values(change, "color"));
+            Assert.Equal("3[1]", Values(change, "scale"));
 
             XmlDocument result = Profile(s_first, older);
             Assert.True(ProfileMerger.AddProfiles(change, ref result, ref errors));
             Assert.Equal("5[1]", Values(result, "count"));
             Assert.Equal("blue[1]", Values(result, "color"));
+            Assert.Equal("6[1]", Values(result, "scale"));
             Assert.Empty(errors);
         }
 

@@ -66,11 +66,16 @@ namespace PortablePersonality.Service.Tests
                 new[] { "folderfixinfo01", "<root>" + Sources + "<list id=\"profile\">" + Info("color", 1, "red") +
                     "<info id=\"size\"><value src=\"1\">9</value></info></list></root>",
                     "/root/list/info[@id='color']", "/root/list/info[@id='size']" },
-                // Two items with the same merge key are merged into the first.
+                // Two items with the same merge key are merged into the first, two infos with the
+                // same id as well; the nodes behind them stay.
                 new[] { "folderfixdup01", "<root>" + Sources + keyList + "<item id=\"person\">" + Info("name", 0, "anna") +
-                    Info("age", 1, "30") + "</item><item id=\"person\">" + Info("name", 0, "anna") + Info("city", 1, "rome") +
+                    Info("age", 1, "30") + Info("age", 1, "31") + Info("zip", 1, "123") + "</item><item id=\"person\">" +
+                    Info("name", 0, "anna") + Info("city", 1, "rome") + "</item><item id=\"person\">" + Info("name", 0, "ben") +
                     "</item></list></root>",
-                    "/root/list/item[info[@id='age'] and info[@id='city']]", "/root/list/item[2]" },
+                    "/root/list/item[info[@id='zip'] and info[@id='city']]/following-sibling::item[info='ben']", "/root/list/item[3]" },
+                // Invalid sources entries are removed and the rest kept.
+                new[] { "folderfixsrcs01", "<root>" + Sources.Replace("<sources>", "<sources><src/><src/>") + "<list id=\"profile\">" +
+                    Info("color", 1, "red") + "</list></root>", "/root/sources/src[@key='1']", "/root/sources/src[2]" },
             };
             // One child only, sources not first, a list left empty, no well-formed XML.
             string[][] rejected =
