@@ -187,7 +187,13 @@ namespace PortablePersonality.Service
         public UInt64 SourceVersion
         {
             get { return m_ulSourceVersion; }
-            set { m_ulSourceVersion = value; }
+            set
+            {
+                // Each new version is stored at once, so it survives the process ending without
+                // the finalizer.
+                m_ulSourceVersion = value;
+                SetServiceRegProperty("srcversion", m_ulSourceVersion.ToString());
+            }
         }
 
         public P2UserAccount[] AssociatedAccounts
@@ -245,18 +251,20 @@ namespace PortablePersonality.Service
 
         #region STATIC_PROPERTIES
         /// <summary>
-        /// Lazily created with no locking, so two threads reaching this first can each build a
-        /// Config.
+        /// Lazily created under a lock, so two threads reaching this first share one Config.
         /// </summary>
         public static Config Instance
         {
             get
             {
-                if (m_instance == null)
+                lock (s_instanceLock)
                 {
-                    m_instance = new Config();
+                    if (m_instance == null)
+                    {
+                        m_instance = new Config();
+                    }
+                    return m_instance;
                 }
-                return m_instance;
             }
         }
         public static DirectoryInfo TransmissionComponentsDir
@@ -339,8 +347,14 @@ namespace PortablePersonality.Service
             {
             }
 
-            // get directories of Transmission Components and Profiles
+            // get directories of Transmission Components and Profiles: the folder the service is
+            // started from, or the executable's folder when it runs as a Windows service, which
+            // starts in the system folder
             string baseDir = System.Environment.CurrentDirectory;
+            if (String.Equals(baseDir, System.Environment.SystemDirectory, StringComparison.OrdinalIgnoreCase))
+            {
+                baseDir = Path.GetDirectoryName(typeof(Config).Assembly.Location);
+            }
             s_transmissionComponentsDir = baseDir;
             // -- profiles dir
             string strProfilesDir = baseDir + "\\profiles";
@@ -356,7 +370,7 @@ namespace PortablePersonality.Service
 
             // check if invalid-profiles exists
             string strInvProfilesDir = strProfilesDir + "\\invalid";
-            if (false == Directory.Exists(baseDir + strInvProfilesDir))
+            if (false == Directory.Exists(strInvProfilesDir))
             {
                 m_invalidProfilesDir = Directory.CreateDirectory(strInvProfilesDir);
             }
@@ -414,7 +428,10 @@ namespace PortablePersonality.Service
         ~Config()
         {
             // The finalizer writes the current source version back to the registry so that it
-            // survives a restart.
+            // survives a restart. A Config whose construction failed before its event log was
+            // created has read no version to write back.
+            if (m_eventLog == null)
+                return;
             RegistryKey serviceRegKey = Registry.LocalMachine.OpenSubKey(Config.RegistryKey, true);
             if (serviceRegKey == null)
             {
@@ -430,6 +447,7 @@ namespace PortablePersonality.Service
         #region PRIVATE VARIABLES
 
         static private Config m_instance = null;
+        static private readonly object s_instanceLock = new object();
         private static PpMergeMode s_defaultMergeMode = PpMergeMode.OVERWRITE;
         private static PpProfilingMode s_defaultProfilingMode = PpProfilingMode.UseOldButUpdateWithNew;
         private static PpMergeMode s_mergeKeyMode = PpMergeMode.UNSPECIFIED;

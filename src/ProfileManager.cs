@@ -231,10 +231,10 @@ namespace PortablePersonality.Service
             if (oldFile.Name == m_dbgDir.Name)
                 m_dbgDir.Create();
 
-            // For a rename, both handlers read e.FullPath, which is the new path. The new name is
-            // then loaded as if it had just been created.
-            if (oldFile.Directory.FullName != Config.Instance.ProfilesDirectory.FullName)
-                this.Callback_fileSystemWatcher_Deleted(sender, e);
+            // A rename inside the profiles folder drops the old name's entry. The new name is then
+            // loaded as if it had just been created.
+            if (oldFile.Directory.FullName == Config.Instance.ProfilesDirectory.FullName)
+                this.Callback_fileSystemWatcher_Deleted(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldFile.DirectoryName, oldFile.Name));
 
             this.Callback_fileSystemWatcher_ChangedOrCreated(sender, e);
         }
@@ -252,9 +252,12 @@ namespace PortablePersonality.Service
         {
             get
             {
-                LocalAccountProfile[] values = new LocalAccountProfile[m_accountProfileInfos.Values.Count];
-                m_accountProfileInfos.Values.CopyTo(values, 0);
-                return values;
+                lock (m_accountProfileInfos)
+                {
+                    LocalAccountProfile[] values = new LocalAccountProfile[m_accountProfileInfos.Values.Count];
+                    m_accountProfileInfos.Values.CopyTo(values, 0);
+                    return values;
+                }
             }
         }
 
@@ -262,16 +265,22 @@ namespace PortablePersonality.Service
         {
             get
             {
-                DirtyMemoryProfile[] values = new DirtyMemoryProfile[m_accountProfiles.Values.Count];
-                m_accountProfiles.Values.CopyTo(values, 0);
-                return values;
+                lock (m_accountProfiles)
+                {
+                    DirtyMemoryProfile[] values = new DirtyMemoryProfile[m_accountProfiles.Values.Count];
+                    m_accountProfiles.Values.CopyTo(values, 0);
+                    return values;
+                }
             }
         }
 
         public bool TryGetAccountMemoryProfile(string accountName, out DirtyMemoryProfile accountProfile)
         {
             accountProfile = null;
-            return m_accountProfiles.TryGetValue(accountName, out accountProfile);
+            lock (m_accountProfiles)
+            {
+                return m_accountProfiles.TryGetValue(accountName, out accountProfile);
+            }
         }
 
         public void AddAccountMemoryProfile(MemoryProfile profile)
@@ -288,7 +297,10 @@ namespace PortablePersonality.Service
             }
             // Any other MemoryProfile is converted to a DirtyMemoryProfile before it is stored. An
             // existing entry for the account is replaced.
-            m_accountProfiles[profile.AccountName] = XmlTools.CreateDirtyMemoryProfile(profile);
+            lock (m_accountProfiles)
+            {
+                m_accountProfiles[profile.AccountName] = XmlTools.CreateDirtyMemoryProfile(profile);
+            }
         }
 
         public void AddAccountMemoryProfile(DirtyMemoryProfile profile)
@@ -297,12 +309,18 @@ namespace PortablePersonality.Service
             {
                 throw new ArgumentException("profile must not be a MemoryProviderProfile");
             }
-            m_accountProfiles[profile.AccountName] = profile;
+            lock (m_accountProfiles)
+            {
+                m_accountProfiles[profile.AccountName] = profile;
+            }
         }
 
         public bool RemoveAccountMemoryProfile(string accountName)
         {
-            return m_accountProfiles.Remove(accountName);
+            lock (m_accountProfiles)
+            {
+                return m_accountProfiles.Remove(accountName);
+            }
         }
 
         /// <summary>
@@ -322,12 +340,7 @@ namespace PortablePersonality.Service
             string localFileNewNameFormat = localFile.DirectoryName + @"\dbg\" + sessionProfile.AccountName + "_" + sessionProfile.Provider.GUID.ToString() + "_session" + localFile.Extension;
             string localFileNewNameFormatDiff = localFile.DirectoryName + @"\dbg\" + sessionProfile.AccountName + "_" + sessionProfile.Provider.GUID.ToString() + "_subtract" + localFile.Extension;
 
-            // The raw session profile is dumped into the dbg folder under an "_session" name
-            // before any merging. The watcher ignores changes to the dbg directory.
-            XmlWriter writer = XmlWriter.Create(localFileNewNameFormat, Config.Instance.XmlSettings);
-            sessionProfile.Xml.Save(writer);
-            writer.Close();
-
+            XmlWriter writer = null;
             MemoryProviderProfile localProfileForNewAccountProfile = null;
             MemoryProviderProfile localProfileForThisAccountProfile = null;
 
@@ -336,6 +349,12 @@ namespace PortablePersonality.Service
             LocalAccountProfile accountProfileInfo = null;
             try
             {
+                // The raw session profile is dumped into the dbg folder under an "_session" name
+                // before any merging. The watcher ignores changes to the dbg directory.
+                writer = XmlWriter.Create(localFileNewNameFormat, Config.Instance.XmlSettings);
+                sessionProfile.Xml.Save(writer);
+                writer.Close();
+
                 if (TryGetProviderProfileInfo(sessionProfile.AccountName, sessionProfile.Provider.GUID, out localFileProfileInformation))
                 {
                     localFileProfileInformation.RequestControl();
@@ -567,7 +586,9 @@ namespace PortablePersonality.Service
             catch (Exception e)
             {
                 // Any failure ends up here as false, with the exception text added to errorMsg for
-                // the caller.
+                // the caller. A writer left open by the failure is closed.
+                if (writer != null && writer.WriteState != WriteState.Closed)
+                    writer.Close();
                 errorMsg.Add(e.ToString());
                 return false;
             }
@@ -718,7 +739,10 @@ namespace PortablePersonality.Service
         }
         private bool TryGetAccountProfileInfo(string accountName, out LocalAccountProfile accountProfileInfo)
         {
-            return m_accountProfileInfos.TryGetValue(accountName, out accountProfileInfo);
+            lock (m_accountProfileInfos)
+            {
+                return m_accountProfileInfos.TryGetValue(accountName, out accountProfileInfo);
+            }
         }
 
         private bool TryGetProviderProfileInfo(string accountName, Guid providerGuid, out LocalProviderProfile providerProfileInfo)
@@ -726,14 +750,17 @@ namespace PortablePersonality.Service
             List<LocalProviderProfile> ppList = null;
             providerProfileInfo = null;
 
-            if (m_providerProfileInfos.TryGetValue(accountName, out ppList))
+            lock (m_providerProfileInfos)
             {
-                foreach (LocalProviderProfile pp in ppList)
+                if (m_providerProfileInfos.TryGetValue(accountName, out ppList))
                 {
-                    if (pp.Guid == providerGuid)
+                    foreach (LocalProviderProfile pp in ppList)
                     {
-                        providerProfileInfo = pp;
-                        return true;
+                        if (pp.Guid == providerGuid)
+                        {
+                            providerProfileInfo = pp;
+                            return true;
+                        }
                     }
                 }
             }
@@ -744,10 +771,13 @@ namespace PortablePersonality.Service
         {
             providerProfiles = null;
             List<LocalProviderProfile> profileInfos = null;
-            if (m_providerProfileInfos.TryGetValue(accountName, out profileInfos))
+            lock (m_providerProfileInfos)
             {
-                providerProfiles = profileInfos.ToArray();
-                return true;
+                if (m_providerProfileInfos.TryGetValue(accountName, out profileInfos))
+                {
+                    providerProfiles = profileInfos.ToArray();
+                    return true;
+                }
             }
             return false;
         }
@@ -818,6 +848,9 @@ namespace PortablePersonality.Service
                             fileXml = new XmlDocument();
                             fc.RequestControl();
                             fileXml.Load(fc.FileInfo.FullName);
+                            // Only the file is read under its lock; the merge below works on the
+                            // loaded copy.
+                            fc.ReleaseControl();
                         }
                         catch (Exception e)
                         {
@@ -839,7 +872,6 @@ namespace PortablePersonality.Service
                         // Errors from each merge are collected per file and prefixed with the file
                         // name. They do not stop the creation.
                         ProfileMerger.AddProfiles(fileXml, ref xml, ref dumpString);
-                        fc.ReleaseControl();
                         if (dumpString.Count > 0)
                         {
                             string concat = string.Join(";", dumpString.ToArray());
@@ -892,6 +924,13 @@ namespace PortablePersonality.Service
 
                 string errorLog = "Cannot create profile for user account \"" + profile.AccountName + "\" at location \"" + accountProfile.FileInfo.FullName + "\". Exception: " + ex.ToString();
                 errorLogs.Add(errorLog);
+                // The empty profile registered above is dropped and freed, so a later update
+                // creates the account anew.
+                if (newProfile != null)
+                {
+                    RemoveAccountMemoryProfile(newProfile.AccountName);
+                    newProfile.ReleaseControl();
+                }
                 newProfile = null;
                 return false;
             }
@@ -1042,44 +1081,60 @@ namespace PortablePersonality.Service
             }
         }
 
+        /// <summary>
+        /// The watcher's events and the clients' updates run on different threads, so the maps
+        /// are read and changed under their own lock.
+        /// </summary>
         private void AddAccountProfileInfo(LocalAccountProfile profile)
         {
-            m_accountProfileInfos[profile.AccountName] = profile;
+            lock (m_accountProfileInfos)
+            {
+                m_accountProfileInfos[profile.AccountName] = profile;
+            }
         }
 
         private bool RemoveAccountProfileInfo(string accountName)
         {
-            return m_accountProfileInfos.Remove(accountName);
+            lock (m_accountProfileInfos)
+            {
+                return m_accountProfileInfos.Remove(accountName);
+            }
         }
 
         private void AddProviderProfileInfo(LocalProviderProfile profile)
         {
             List<LocalProviderProfile> provs = null;
-            if (!m_providerProfileInfos.TryGetValue(profile.AccountName, out provs))
+            lock (m_providerProfileInfos)
             {
-                // The first provider profile of an account creates that account's list.
-                m_providerProfileInfos.Add(profile.AccountName, new List<LocalProviderProfile> { profile });
-            }
-            else
-            {
-                // Contains uses the Equals override, which compares the base fields and
-                // LastUpdateByService, so an entry is added only when no equal one is present.
-                if (!provs.Contains(profile)) provs.Add(profile);
+                if (!m_providerProfileInfos.TryGetValue(profile.AccountName, out provs))
+                {
+                    // The first provider profile of an account creates that account's list.
+                    m_providerProfileInfos.Add(profile.AccountName, new List<LocalProviderProfile> { profile });
+                }
+                else
+                {
+                    // Contains uses the Equals override, which compares the base fields and
+                    // LastUpdateByService, so an entry is added only when no equal one is present.
+                    if (!provs.Contains(profile)) provs.Add(profile);
+                }
             }
         }
 
         private bool RemoveProviderProfileInfo(string accountName, Guid providerGuid)
         {
             List<LocalProviderProfile> profileInfos = null;
-            if (m_providerProfileInfos.TryGetValue(accountName, out profileInfos))
+            lock (m_providerProfileInfos)
             {
-                for (int i = 0; i < profileInfos.Count; i++)
+                if (m_providerProfileInfos.TryGetValue(accountName, out profileInfos))
                 {
-                    if (profileInfos[i].Guid == providerGuid)
+                    for (int i = 0; i < profileInfos.Count; i++)
                     {
-                        // Only the first entry with this GUID is removed.
-                        profileInfos.RemoveAt(i);
-                        return true;
+                        if (profileInfos[i].Guid == providerGuid)
+                        {
+                            // Only the first entry with this GUID is removed.
+                            profileInfos.RemoveAt(i);
+                            return true;
+                        }
                     }
                 }
             }

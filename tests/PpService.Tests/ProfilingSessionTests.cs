@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Xml;
 using PortablePersonality.Protocol;
 using PortablePersonality.TransmissionAPI.TransmissionComponent;
@@ -73,6 +75,34 @@ namespace PortablePersonality.Service.Tests
                 accountProfile.Save(path + ".tmp");
                 File.Replace(path + ".tmp", path, null);
                 Assert.True(ServiceHost.WaitFor(() => ProfileFolderTests.ValueOf(client, Size + "/value", account) == "4"));
+            }
+        }
+
+        /// <summary>
+        /// A stored provider profile without sources fails the account's creation; once the file
+        /// is corrected, the next session creates the account.
+        /// </summary>
+        [Fact]
+        public void FailedAccountCreationLeavesAccountAndProviderFree()
+        {
+            ServiceHost.StartTransport(ExecutionMode.LISTENING_ONLY);
+            Guid provider = Guid.NewGuid();
+            string stored = Path.Combine(ServiceHost.ProfilesDir, "profilerfail01_" + Guid.NewGuid() + ".xml");
+            File.WriteAllText(stored + ".tmp", "<root><sources/><list id=\"profile\"><info id=\"theme\" mergemode=\"1\"/></list></root>");
+            File.Move(stored + ".tmp", stored);
+            IDictionary providers = (IDictionary)typeof(ProfileManager).GetField("m_providerProfileInfos",
+                BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProfileManager.Instance);
+            Assert.True(ServiceHost.WaitFor(() => providers.Contains("profilerfail01")));
+            using (WireClient client = new WireClient())
+            using (WireClient next = new WireClient())
+            {
+                SendColorSession(client, provider, PpProfilingMode.UseNew, "profilerfail01", "red", "2");
+                client.Send(PpCommand.REQ_PROFILE_INFO, (object)new string[] { "profilerfail01" });
+                Assert.Empty(client.Receive(PpCommand.SEND_PROFILE_INFO).ReadProfileInfos());
+                File.WriteAllText(stored + ".tmp", SynchronizationTests.ProfileXml("dark", new ProfileSource(Guid.NewGuid(), 1)));
+                File.Replace(stored + ".tmp", stored, null);
+                SendColorSession(next, provider, PpProfilingMode.UseNew, "profilerfail01", "red", "3");
+                WaitForProfile("profilerfail01", "3");
             }
         }
 
