@@ -35,7 +35,7 @@ namespace PortablePersonality.Service
         #region thread-safe
         private ClientCommandDecoder m_commandQ = null;
         protected Queue<String> m_errorQ = null;
-        private ClientProfileCreator m_xml = null;
+        private ClientProfileCreator m_profileCreator = null;
         #endregion thread-safe
 
         #region Constructor
@@ -50,7 +50,7 @@ namespace PortablePersonality.Service
             m_id = id;
             m_commandQ = new ClientCommandDecoder();
             m_errorQ = new Queue<String>();
-            m_xml = new ClientProfileCreator(this);
+            m_profileCreator = new ClientProfileCreator(this);
 
             m_device = device;
             // Reads the device name and GUID, so a null device throws here.
@@ -88,7 +88,7 @@ namespace PortablePersonality.Service
 
         private ClientProfileCreator ClientProfileCreator
         {
-            get { return m_xml; }
+            get { return m_profileCreator; }
         }
 
         private ClientCommandDecoder ClientCommandDecoder

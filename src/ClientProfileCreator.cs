@@ -520,9 +520,9 @@ namespace PortablePersonality.Service
                                 errorMsg.Add("Duplicate item nodes found (No merge keys were specified). Merging " + xmlNode.Name + " nodes: " + currentNode.OuterXml);
 
                             XmlNode mergingNode = xmlNode.ParentNode.ChildNodes[i];
-                            Dictionary<Guid, String> spaces = new Dictionary<Guid, String>(1);
-                            spaces.Add(Guid, "1");
-                            ProfileMerger.AddNodes(xmlNode, ref mergingNode, ref spaces, ref errorMsg);
+                            Dictionary<Guid, String> sources = new Dictionary<Guid, String>(1);
+                            sources.Add(Guid, "1");
+                            ProfileMerger.AddNodes(xmlNode, ref mergingNode, ref sources, ref errorMsg);
                             xmlNode.ParentNode.ReplaceChild(mergingNode, xmlNode.ParentNode.ChildNodes[i]);
                         }
                         else

@@ -126,7 +126,7 @@ namespace PortablePersonality.Service
                     CommandDecoder.Dec_REQ_CLEAN_PROFILE(ref this.m_commandArgs, this.m_rawPayload);
                     break;
                 case PpCommand.SEND_REGISTER_PROFILE_LISTENER: // 12
-                    CommandDecoder.Dec_SEND_REG_PROFILE_LISTENER(ref this.m_commandArgs, this.m_rawPayload);
+                    CommandDecoder.Dec_SEND_REGISTER_PROFILE_LISTENER(ref this.m_commandArgs, this.m_rawPayload);
                     break;
 
                 case PpCommand.REQ_PROFILE_INFO: // 6

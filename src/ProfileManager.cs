@@ -473,17 +473,17 @@ namespace PortablePersonality.Service
                 // decimal sequence number that is bumped by one, for example "41" becomes "42".
                 // long.Parse throws if the attribute is missing or not numeric, and the catch
                 // below then reports the failure.
-                XmlNode firstXmlDoc = localProfileForThisAccountProfile.Xml.DocumentElement.FirstChild.FirstChild;
+                XmlNode firstSourceNode = localProfileForThisAccountProfile.Xml.DocumentElement.FirstChild.FirstChild;
 
-                XmlAttribute oldSequenceNodeValue = firstXmlDoc.Attributes["ver"];
+                XmlAttribute oldSequenceNodeValue = firstSourceNode.Attributes["ver"];
                 long oldSequence = long.Parse(oldSequenceNodeValue.Value);
                 oldSequence++;
                 oldSequenceNodeValue.Value = oldSequence.ToString();
 
                 // now both profile's sourceGuids need to be set to the service GUID
-                firstXmlDoc = localProfileForNewAccountProfile.Xml.DocumentElement.FirstChild.FirstChild;
+                firstSourceNode = localProfileForNewAccountProfile.Xml.DocumentElement.FirstChild.FirstChild;
                 // The first child of a source entry is its text node holding the source GUID.
-                firstXmlDoc.FirstChild.Value = Config.Instance.ServiceGuid.ToString();
+                firstSourceNode.FirstChild.Value = Config.Instance.ServiceGuid.ToString();
 
                 // If the account has no in-memory profile yet, a new one is built from this
                 // provider profile, together with every other stored provider profile of the
@@ -542,15 +542,15 @@ namespace PortablePersonality.Service
                         {
                             throw new XmlException("Updating account profile " + accountProfile.AccountName + " with session profile from Provider " + clientWhoUpdated.ToString() + " failed.");
                         }
-                        XmlNode app = accountProfile.Xml.DocumentElement.FirstChild;
-                        for (int i = 0; i < app.ChildNodes.Count; i++)
+                        XmlNode sourcesNode = accountProfile.Xml.DocumentElement.FirstChild;
+                        for (int i = 0; i < sourcesNode.ChildNodes.Count; i++)
                         {
                             // This finds the source entry that belongs to this service. It raises
                             // the service-wide SourceVersion counter and stamps the new value on
                             // that entry. Only the first matching entry is changed.
-                            if (app.ChildNodes[i].FirstChild.Value == Config.Instance.ServiceGuid.ToString())
+                            if (sourcesNode.ChildNodes[i].FirstChild.Value == Config.Instance.ServiceGuid.ToString())
                             {
-                                XmlAttribute versionAttribute = app.ChildNodes[i].Attributes["ver"];
+                                XmlAttribute versionAttribute = sourcesNode.ChildNodes[i].Attributes["ver"];
                                 versionAttribute.Value = (++Config.Instance.SourceVersion).ToString();
                                 break;
                             }
@@ -686,20 +686,20 @@ namespace PortablePersonality.Service
                 }
                 return true;
             }
-            catch (Exception m)
+            catch (Exception ex)
             {
-                string message2 = "Updating Profile \"" + newProfile.AccountName + " failed. Exception: " + m.ToString();
+                string message = "Updating Profile \"" + newProfile.AccountName + " failed. Exception: " + ex.ToString();
                 if (errorLogs.Count > 0)
                 {
                     string concat = string.Join(";", errorLogs.ToArray());
-                    Config.Instance.LogError("Updating Profile \"" + newProfile.AccountName + " produced the following errors: " + concat + ". Exception: " + m.ToString());
-                    Config.Instance.LogError(message2);
+                    Config.Instance.LogError("Updating Profile \"" + newProfile.AccountName + " produced the following errors: " + concat + ". Exception: " + ex.ToString());
+                    Config.Instance.LogError(message);
                 }
                 else
                 {
-                    Config.Instance.LogError(message2);
+                    Config.Instance.LogError(message);
                 }
-                errorLogs.Add(message2);
+                errorLogs.Add(message);
                 return false;
 
             }
@@ -835,22 +835,22 @@ namespace PortablePersonality.Service
                 // search through all provider profiles for this account
                 XmlDocument fileXml = null;
                 List<string> dumpString = null;
-                LocalProviderProfile[] panels;
-                if (TryGetProviderProfiles(profile.AccountName, out panels))
+                LocalProviderProfile[] providerProfiles;
+                if (TryGetProviderProfiles(profile.AccountName, out providerProfiles))
                 {
-                    foreach (LocalProviderProfile fc in panels)
+                    foreach (LocalProviderProfile providerProfile in providerProfiles)
                     {
                         try
                         {
                             // The incoming provider's stored file is skipped because its content
                             // is already in xml. With Guid.Empty no stored provider is skipped.
-                            if (fc.Guid == sourceGuid) continue;
+                            if (providerProfile.Guid == sourceGuid) continue;
                             fileXml = new XmlDocument();
-                            fc.RequestControl();
-                            fileXml.Load(fc.FileInfo.FullName);
+                            providerProfile.RequestControl();
+                            fileXml.Load(providerProfile.FileInfo.FullName);
                             // Only the file is read under its lock; the merge below works on the
                             // loaded copy.
-                            fc.ReleaseControl();
+                            providerProfile.ReleaseControl();
                         }
                         catch (Exception e)
                         {
@@ -858,8 +858,8 @@ namespace PortablePersonality.Service
                             fileXml = null;
                             // A provider file that cannot be read is deleted, and the merge goes
                             // on with the remaining files.
-                            if (fc.FileInfo.Exists) fc.FileInfo.Delete();
-                            fc.ReleaseControl();
+                            if (providerProfile.FileInfo.Exists) providerProfile.FileInfo.Delete();
+                            providerProfile.ReleaseControl();
                             continue;
                         }
 
@@ -875,7 +875,7 @@ namespace PortablePersonality.Service
                         if (dumpString.Count > 0)
                         {
                             string concat = string.Join(";", dumpString.ToArray());
-                            string errorLog = "Merging profile \"" + fc.FileInfo.Name + "\" with Account Profile \"" + profile.AccountName + "\" produced the following errors: " + concat;
+                            string errorLog = "Merging profile \"" + providerProfile.FileInfo.Name + "\" with Account Profile \"" + profile.AccountName + "\" produced the following errors: " + concat;
                             errorLogs.Add(errorLog);
                             dumpString.Clear();
                         }

@@ -913,7 +913,7 @@ namespace PortablePersonality.Service
         {
             returnNodes = new List<XmlNode>();
 
-            string[] leftOpValues = new string[2] { "", "" };
+            string[] valueStrings = new string[2] { "", "" };
             XmlNode[] valueNodes = new XmlNode[2] { leftOp, rightOpAndResult };
 
             string[][] valueSourceIDs = new string[2][];
@@ -928,7 +928,7 @@ namespace PortablePersonality.Service
 
                         valueNodes[i].FirstChild.NodeType == XmlNodeType.Text)
                     {
-                        leftOpValues[i] = valueNodes[i].FirstChild.Value;
+                        valueStrings[i] = valueNodes[i].FirstChild.Value;
                     }
                     else
                     {
@@ -939,20 +939,20 @@ namespace PortablePersonality.Service
                 valueSourceIDs[i] = valueNodes[i].Attributes["src"].Value.Split(PpProtocolCodec.SeperatorForList.ToCharArray());
             }
 
-            string leftOpValueStr = leftOpValues[0];
-            string rightOpValueStr = leftOpValues[1];
+            string leftOpValueStr = valueStrings[0];
+            string rightOpValueStr = valueStrings[1];
             string[] leftOpValueSourceIDs = valueSourceIDs[0];
             string[] rightOpValueSourceIDs = valueSourceIDs[1];
 
             valueSourceIDs = null;
-            leftOpValues = null;
+            valueStrings = null;
             valueNodes = null;
 
             // used in the number and boolean value case (see switch statement below)
             bool rightOpValue_b = false;
             int rightOpValue_i = 0;
             int leftOpValue_i = 0;
-            double rightOpValue_f = 0;
+            double rightOpValue_d = 0;
             double leftOpValue_d = 0;
             bool leftOpValue_b = false;
             bool isFloatValue = false;
@@ -969,7 +969,7 @@ namespace PortablePersonality.Service
                         if (-1 != rightOpValueStr.IndexOf(".") || -1 != leftOpValueStr.IndexOf("."))
                         {
                             isFloatValue = true;
-                            rightOpValue_f = double.Parse(rightOpValueStr);
+                            rightOpValue_d = double.Parse(rightOpValueStr);
                             leftOpValue_d = double.Parse(leftOpValueStr);
                         }
                         else
@@ -1142,19 +1142,19 @@ namespace PortablePersonality.Service
                 {
                     if (mergeMode == PpMergeMode.MERGE_INTEGER)
                     {
-                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d + rightOpValue_f) :
+                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d + rightOpValue_d) :
                             String.Format("{0}", leftOpValue_i + rightOpValue_i);
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MULTIPLY)
                     {
-                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d * rightOpValue_f) :
+                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d * rightOpValue_d) :
                             String.Format("{0}", leftOpValue_i * rightOpValue_i);
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MIN)
                     {
                         if (isFloatValue)
                         {
-                            double value = (leftOpValue_d + rightOpValue_f);
+                            double value = (leftOpValue_d + rightOpValue_d);
                             leftOp.FirstChild.Value = (value > 0 ? String.Format("{0}", value) : "0");
                         }
                         else
@@ -1167,7 +1167,7 @@ namespace PortablePersonality.Service
                     {
                         if (isFloatValue)
                         {
-                            double value = (leftOpValue_d * rightOpValue_f);
+                            double value = (leftOpValue_d * rightOpValue_d);
                             leftOp.FirstChild.Value = (value > 0 ? String.Format("{0}", value) : "1");
                         }
                         else
@@ -1202,20 +1202,20 @@ namespace PortablePersonality.Service
                 {
                     if (mergeMode == PpMergeMode.MERGE_INTEGER)
                     {
-                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d - rightOpValue_f) :
+                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d - rightOpValue_d) :
                             String.Format("{0}", leftOpValue_i - rightOpValue_i);
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MULTIPLY)
                     {
-                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d / rightOpValue_f) :
+                        leftOp.FirstChild.Value = isFloatValue ? String.Format("{0}", leftOpValue_d / rightOpValue_d) :
                             String.Format("{0}", leftOpValue_i / rightOpValue_i);
                     }
                     else if (mergeMode == PpMergeMode.MERGE_MIN)
                     {
                         if (isFloatValue)
                         {
-                            leftOp.FirstChild.Value = (rightOpValue_f > leftOpValue_d ?
-                                String.Format("{0}", rightOpValue_f - leftOpValue_d) : "0");
+                            leftOp.FirstChild.Value = (rightOpValue_d > leftOpValue_d ?
+                                String.Format("{0}", rightOpValue_d - leftOpValue_d) : "0");
                         }
                         else
                         {
@@ -1227,8 +1227,8 @@ namespace PortablePersonality.Service
                     {
                         if (isFloatValue)
                         {
-                            leftOp.FirstChild.Value = (leftOpValue_d > rightOpValue_f ?
-                                String.Format("{0}", leftOpValue_d / rightOpValue_f) : "1");
+                            leftOp.FirstChild.Value = (leftOpValue_d > rightOpValue_d ?
+                                String.Format("{0}", leftOpValue_d / rightOpValue_d) : "1");
                         }
                         else
                         {

@@ -161,7 +161,7 @@ namespace PortablePersonality.Protocol
         /// <summary>
         /// int event types, string[] account names.
         /// </summary>
-        public static void Dec_SEND_REG_PROFILE_LISTENER(ref List<object> args, byte[] payload)
+        public static void Dec_SEND_REGISTER_PROFILE_LISTENER(ref List<object> args, byte[] payload)
         {
             BinaryReader reader = CreateReader(payload);
             args.Add(ReadInt32(reader));
