@@ -96,7 +96,7 @@ namespace PortablePersonality.Service
                 // check protocol version
                 byte bVersion;
                 m_arrByteBuffer.TryReadByte(out bVersion);
-                if (bVersion != 1)
+                if (bVersion != Config.PpProtocolHeaderVersion)
                 {
                     // Skips the command byte and the payload, which keeps the stream aligned on
                     // the next command.

@@ -419,7 +419,7 @@ namespace PortablePersonality.Service
             {
                 if (sessionData.HaveExchangedProfiles == true)
                 {
-                    // have TransportMode their profiles to clean up memory profiles!
+                    // have exchanged their profiles to clean up memory profiles!
                     // This service store child profiles in memory in case, that all child normal profiles are dirty.
                     // Up to now an event is not used to handle this.
                     {
@@ -900,7 +900,7 @@ namespace PortablePersonality.Service
                         {
                             string strError = "Service has ConnectionRole NONE, but should be INITIATOR";
                             Config.Instance.LogError(strError);
-                            Trace.Assert(false,"Service has ConnectionRole NONE, but should be INITIATOR");
+                            Trace.Assert(false,strError);
                         }
                     }
                     else   // remote host is INITIATOR and waits for COMPLETE requested profiles
@@ -1405,7 +1405,7 @@ namespace PortablePersonality.Service
             {
                 throw new PpException("SyncSessionMetaData has not been properly initialiyed");
             }
-            sessionData.AddSentProfile(((IProfileInfo)profile).AccountName);
+            sessionData.AddSentProfile(profile.AccountName);
 
             Stream sendCmdStream = null;
             CommandEncoder.Enc_SEND_PROFILE(ref sendCmdStream, profile);

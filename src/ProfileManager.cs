@@ -897,8 +897,7 @@ namespace PortablePersonality.Service
 
                 // The source list is read from the final merged XML, so it covers every provider
                 // that was merged in.
-                ProfileSource[] sources1 = XmlTools.RetrieveProfileSources(xml);
-                newProfile.Sources = sources1;
+                newProfile.Sources = XmlTools.RetrieveProfileSources(xml);
                 newProfile.Xml = xml;
 
                 // creates actual file
@@ -969,7 +968,6 @@ namespace PortablePersonality.Service
                     }
                 }
                 success = "Loaded existing Account Profile " + fileInfo.Name + ".";
-                DateTime lastWrite = fileInfo.LastWriteTime;
 
                 // Errors reported by a successful validation mean the document was repaired. The
                 // repaired version is written back over the file.
@@ -1023,7 +1021,6 @@ namespace PortablePersonality.Service
                     }
                 }
                 success = "Loaded existing Provider Profile " + fileInfo.Name + ".";
-                DateTime lastWrite = fileInfo.LastWriteTime;
 
                 if (errorList.Count > 0)
                 {

@@ -789,10 +789,9 @@ namespace PortablePersonality.Service
 
             try
             {
-                foreach (XmlNode values_i in leftOp.ChildNodes)
+                foreach (XmlNode value in leftOp.ChildNodes)
                 {
                     // push child nodes onto stack for processing in other profile
-                    XmlNode value = values_i;
                     leftNodesStack.Push(value);
 
                     // change source attribute to the keys of the sources of the right document
@@ -850,7 +849,7 @@ namespace PortablePersonality.Service
                             if (leftNodesStack.Count > 0)
                             {
                                 // start another round, merge the rest with the right 
-                                j = 0 - 1;
+                                j = -1;
                                 continue;
                             }
 

@@ -43,8 +43,8 @@ namespace PortablePersonality.Service.Installation
             this.serviceProcessInstaller.Password = null;
             this.serviceProcessInstaller.Username = null;
 
-            this.serviceInstaller.Description = "Manages and distributes Portable Personality User Profiles.";
-            this.serviceInstaller.ServiceName = "Portable Personality Service";
+            this.serviceInstaller.Description = Config.ServiceDescription;
+            this.serviceInstaller.ServiceName = Config.ServiceName;
             this.serviceInstaller.StartType = ServiceStartMode.Automatic;
 
             this.Installers.AddRange(new System.Configuration.Install.Installer[] { this.serviceInstaller, this.serviceProcessInstaller });
