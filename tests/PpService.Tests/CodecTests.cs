@@ -8,7 +8,7 @@ using Xunit;
 namespace PortablePersonality.Service.Tests
 {
     /// <summary>
-    /// The protocol decoding the service jobs rest on: framing of the raw byte stream, the commands
+    /// The protocol decoding the service rests on: framing of the raw byte stream, the commands
     /// that go both ways and the payloads that cannot be parsed.
     /// </summary>
     public class CodecTests

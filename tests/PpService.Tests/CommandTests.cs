@@ -10,7 +10,7 @@ using Xunit;
 namespace PortablePersonality.Service.Tests
 {
     /// <summary>
-    /// Service jobs spoken over the wire: messages, client infos, relays, clean profiles and the
+    /// Service commands spoken over the wire: messages, client infos, relays, clean profiles and the
     /// end of a connection on a protocol error.
     /// </summary>
     public class CommandTests
