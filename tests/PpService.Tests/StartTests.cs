@@ -89,7 +89,8 @@ namespace PortablePersonality.Service.Tests
                 File.WriteAllText(Path.Combine(profiles, profile[0] + ".xml"), profile[1]);
 
             RunService(dir, log => repaired.All(profile => log.Contains("Loaded existing Account Profile " + profile[0] + ".xml")) &&
-                rejected.All(profile => File.Exists(Path.Combine(profiles, "invalid", profile[0] + ".xml"))));
+                rejected.All(profile => File.Exists(Path.Combine(profiles, "invalid", profile[0] + ".xml")) &&
+                    !File.Exists(Path.Combine(profiles, profile[0] + ".xml"))));
             foreach (string[] profile in repaired)
             {
                 XmlDocument doc = new XmlDocument();

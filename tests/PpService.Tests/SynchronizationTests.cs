@@ -193,8 +193,8 @@ namespace PortablePersonality.Service.Tests
                 Assert.Empty(synchronized.ReadStrings());
                 Assert.Equal(new string[] { "syncuser0801" }, synchronized.ReadStrings());
 
-                Reply reply = all.Receive();
-                Assert.Equal(PpCommand.SEND_EVENT_PROFILE_UPDATED, reply.Command);
+                // a client of an earlier test that is gone may still finish its session first
+                Reply reply = all.Receive(PpCommand.SEND_EVENT_PROFILE_UPDATED);
                 Assert.Equal("syncuser0802", reply.ReadString());
                 reply = all.Receive();
                 Assert.Equal(PpCommand.SEND_EVENT_PROFILE_UPDATED, reply.Command);
