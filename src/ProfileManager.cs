@@ -834,7 +834,7 @@ namespace PortablePersonality.Service
 
                 // search through all provider profiles for this account
                 XmlDocument fileXml = null;
-                List<string> dumpString = null;
+                List<string> mergeErrors = null;
                 LocalProviderProfile[] providerProfiles;
                 if (TryGetProviderProfiles(profile.AccountName, out providerProfiles))
                 {
@@ -868,16 +868,16 @@ namespace PortablePersonality.Service
                         // Each merged provider file is stamped with the service GUID as its first
                         // source, matching what UpdateAccountProfile does for session profiles.
                         serviceSourceNode.FirstChild.Value = Config.Instance.ServiceGuid.ToString();
-                        dumpString = new List<string>();
+                        mergeErrors = new List<string>();
                         // Errors from each merge are collected per file and prefixed with the file
                         // name. They do not stop the creation.
-                        ProfileMerger.AddProfiles(fileXml, ref xml, ref dumpString);
-                        if (dumpString.Count > 0)
+                        ProfileMerger.AddProfiles(fileXml, ref xml, ref mergeErrors);
+                        if (mergeErrors.Count > 0)
                         {
-                            string concat = string.Join(";", dumpString.ToArray());
+                            string concat = string.Join(";", mergeErrors.ToArray());
                             string errorLog = "Merging profile \"" + providerProfile.FileInfo.Name + "\" with Account Profile \"" + profile.AccountName + "\" produced the following errors: " + concat;
                             errorLogs.Add(errorLog);
-                            dumpString.Clear();
+                            mergeErrors.Clear();
                         }
                     }
                 }
@@ -953,27 +953,27 @@ namespace PortablePersonality.Service
                 XmlDocument doc = new XmlDocument();
                 doc.Load(fileInfo.FullName);
                 List<string> errorList = new List<string>();
-                string success = "";
+                string message = "";
                 if (validateAndRepair)
                 {
                     if (!ProfileMerger.ValidateAndRepairProfile(ref doc, ref errorList))
                     {
-                        success = "Did not load existing Account Profile " + fileInfo.Name + ".";
+                        message = "Did not load existing Account Profile " + fileInfo.Name + ".";
                         if (errorList.Count > 0)
                         {
-                            success = success + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
+                            message = message + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
                         }
                         BackupInvalidProfile(fileInfo);
                         return false;
                     }
                 }
-                success = "Loaded existing Account Profile " + fileInfo.Name + ".";
+                message = "Loaded existing Account Profile " + fileInfo.Name + ".";
 
                 // Errors reported by a successful validation mean the document was repaired. The
                 // repaired version is written back over the file.
                 if (errorList.Count > 0)
                 {
-                    success = success + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
+                    message = message + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
 
                     XmlWriter writer = XmlWriter.Create(fileInfo.FullName, Config.Instance.XmlSettings);
                     doc.Save(writer);
@@ -985,7 +985,7 @@ namespace PortablePersonality.Service
                 string accountName = Tools.RemoveFileExtension(fileInfo);
                 profile = new MemoryProfile(accountName, doc);
                 profileInfo = new LocalAccountProfile(accountName, fileInfo.FullName, fileInfo.LastWriteTime);
-                Config.Instance.LogInfo(success);
+                Config.Instance.LogInfo(message);
                 return true;
             }
             catch (Exception ex)
@@ -1006,25 +1006,25 @@ namespace PortablePersonality.Service
                 XmlDocument doc = new XmlDocument();
                 doc.Load(fileInfo.FullName);
                 List<string> errorList = new List<string>();
-                string success = "";
+                string message = "";
                 if (validateAndRepair)
                 {
                     if (!ProfileMerger.ValidateAndRepairProfile(ref doc, ref errorList))
                     {
-                        success = "Did not load existing Provider Profile " + fileInfo.Name + ".";
+                        message = "Did not load existing Provider Profile " + fileInfo.Name + ".";
                         if (errorList.Count > 0)
                         {
-                            success = success + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
+                            message = message + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
                         }
                         BackupInvalidProfile(fileInfo);
                         return false;
                     }
                 }
-                success = "Loaded existing Provider Profile " + fileInfo.Name + ".";
+                message = "Loaded existing Provider Profile " + fileInfo.Name + ".";
 
                 if (errorList.Count > 0)
                 {
-                    success = success + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
+                    message = message + "The following errors occurred: " + string.Join("\n", errorList.ToArray());
 
                     XmlWriter writer = XmlWriter.Create(fileInfo.FullName, Config.Instance.XmlSettings);
                     doc.Save(writer);
@@ -1037,7 +1037,7 @@ namespace PortablePersonality.Service
                 // here because callers test the format before loading.
                 IsValidProviderProfileFormat(fileInfo, out accountName, out guid);
                 validatedProfileInfo = new LocalProviderProfile(accountName, fileInfo.FullName, guid);
-                Config.Instance.LogInfo(success);
+                Config.Instance.LogInfo(message);
                 return true;
             }
             catch (Exception ex)

@@ -152,13 +152,13 @@ namespace PortablePersonality.Service
         /// </summary>
         public static bool AddNodes(XmlNode left, ref XmlNode rightAndResult, ref Dictionary<Guid, string> dictSources, ref List<string> errorMsg)
         {
-            Dictionary<string, Guid> dictSources2 = new Dictionary<string, Guid>(dictSources.Count);
+            Dictionary<string, Guid> dictSourceGuids = new Dictionary<string, Guid>(dictSources.Count);
             foreach (KeyValuePair<Guid, string> item in dictSources)
             {
-                dictSources2.Add(item.Value, item.Key);
+                dictSourceGuids.Add(item.Value, item.Key);
             }
 
-            return MergeNodes(left, ref rightAndResult, PpXmlProcessingMode.MERGE, dictSources2, ref dictSources, ref errorMsg);
+            return MergeNodes(left, ref rightAndResult, PpXmlProcessingMode.MERGE, dictSourceGuids, ref dictSources, ref errorMsg);
         }
 
         public static bool SubtractNodes(XmlNode left, ref XmlNode rightAndResult, Dictionary<string, Guid> leftOpSources, ref Dictionary<Guid, string> rightOpAndResultSources, ref List<string> errorMsg)
@@ -784,8 +784,8 @@ namespace PortablePersonality.Service
             // start operation, finally: the merging:
             Stack<XmlNode> leftNodesStack = new Stack<XmlNode>();
             List<Guid> newSources = new List<Guid>();
-            string[] newLeftOpSourceIDs1 = null;
-            string[] newLeftOpSourceIDs2 = null;
+            string[] leftOpSourceIDs = null;
+            string[] newLeftOpSourceIDs = null;
 
             try
             {
@@ -796,15 +796,15 @@ namespace PortablePersonality.Service
 
                     // change source attribute to the keys of the sources of the right document
                     // (if a source is not known yet, a new key is assigned)
-                    newLeftOpSourceIDs1 = value.Attributes["src"].Value.Split(PpProtocolCodec.SeperatorForList.ToCharArray());
-                    newLeftOpSourceIDs2 = new string[newLeftOpSourceIDs1.Length];
+                    leftOpSourceIDs = value.Attributes["src"].Value.Split(PpProtocolCodec.SeperatorForList.ToCharArray());
+                    newLeftOpSourceIDs = new string[leftOpSourceIDs.Length];
 
-                    for (int j = 0; j < newLeftOpSourceIDs1.Length; j++)
+                    for (int j = 0; j < leftOpSourceIDs.Length; j++)
                     {
                         // Each left source key is translated to its Guid and then to the right
                         // document's key for that Guid; an unknown Guid gets the next key, Count +
                         // 1, so with 3 known sources a new one becomes "4".
-                        Guid tempGuid = leftOpSources[newLeftOpSourceIDs1[j]];
+                        Guid tempGuid = leftOpSources[leftOpSourceIDs[j]];
                         string tempSource = string.Empty;
 
                         // look up, if this key is already known in the list of sources
@@ -815,14 +815,14 @@ namespace PortablePersonality.Service
                             rightOpAndResultSources[tempGuid] = tempSource;
                             newSources.Add(tempGuid);
                         }
-                        newLeftOpSourceIDs2[j] = tempSource;
+                        newLeftOpSourceIDs[j] = tempSource;
                     }
 
                     // sort again:
-                    Array.Sort(newLeftOpSourceIDs2);
+                    Array.Sort(newLeftOpSourceIDs);
 
                     value.Attributes["src"].Value = String.Join(PpProtocolCodec.SeperatorForList,
-                        newLeftOpSourceIDs2);
+                        newLeftOpSourceIDs);
 
                     // merge the nodes on the stack with the value nodes of the right and result info node
                     for (int j = 0; j < rightOpAndResult.ChildNodes.Count; j++)
@@ -1341,14 +1341,14 @@ namespace PortablePersonality.Service
                                     listNode.ChildNodes[firstNodeBehindIndex].OuterXml + " and " +
                                     listNode.ChildNodes[i].OuterXml);
                             }
-                            XmlNode source1 = listNode.ChildNodes[firstNodeBehindIndex];
-                            Dictionary<Guid, string> dictSources2 = new Dictionary<Guid, string>(dictSources.Count);
+                            XmlNode firstNode = listNode.ChildNodes[firstNodeBehindIndex];
+                            Dictionary<Guid, string> dictSourceKeys = new Dictionary<Guid, string>(dictSources.Count);
                             foreach (KeyValuePair<string, Guid> item in dictSources)
                             {
-                                dictSources2.Add(item.Value, item.Key);
+                                dictSourceKeys.Add(item.Value, item.Key);
                             }
-                            AddNodes(listNode.ChildNodes[i], ref source1, ref dictSources2, ref errorMsg);
-                            listNode.ReplaceChild(source1, listNode.ChildNodes[firstNodeBehindIndex]);
+                            AddNodes(listNode.ChildNodes[i], ref firstNode, ref dictSourceKeys, ref errorMsg);
+                            listNode.ReplaceChild(firstNode, listNode.ChildNodes[firstNodeBehindIndex]);
                         }
                         else
                         {
@@ -1455,14 +1455,14 @@ namespace PortablePersonality.Service
                             {
                                 errorMsg.Add("Duplicate item child nodes found. Merging nodes: " +
                                     itemNode.ChildNodes[firstNodeBehindIndex].OuterXml + " and " + itemNode.ChildNodes[i].OuterXml);
-                                XmlNode source1 = itemNode.ChildNodes[firstNodeBehindIndex];
-                                Dictionary<Guid, string> dictSources2 = new Dictionary<Guid, string>(dictSources.Count);
+                                XmlNode firstNode = itemNode.ChildNodes[firstNodeBehindIndex];
+                                Dictionary<Guid, string> dictSourceKeys = new Dictionary<Guid, string>(dictSources.Count);
                                 foreach (KeyValuePair<string, Guid> item in dictSources)
                                 {
-                                    dictSources2.Add(item.Value, item.Key);
+                                    dictSourceKeys.Add(item.Value, item.Key);
                                 }
-                                AddNodes(itemNode.ChildNodes[i], ref source1, ref dictSources2, ref errorMsg);
-                                itemNode.ReplaceChild(source1, itemNode.ChildNodes[firstNodeBehindIndex]);
+                                AddNodes(itemNode.ChildNodes[i], ref firstNode, ref dictSourceKeys, ref errorMsg);
+                                itemNode.ReplaceChild(firstNode, itemNode.ChildNodes[firstNodeBehindIndex]);
                             }
                             else
                             {

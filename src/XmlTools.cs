@@ -210,10 +210,10 @@ namespace PortablePersonality.Service
 
         public static ProfileSource[] RemoveSources(ref XmlDocument xmlProfile, ProfileSource[] remove)
         {
-            Guid[] remove2 = new Guid[remove.Length];
-            for (int i = 0; i < remove2.Length; ++i)
-                remove2[i] = remove[i].Guid;
-            return RemoveSources(ref xmlProfile, remove2);
+            Guid[] removeGuids = new Guid[remove.Length];
+            for (int i = 0; i < removeGuids.Length; ++i)
+                removeGuids[i] = remove[i].Guid;
+            return RemoveSources(ref xmlProfile, removeGuids);
         }
         /// <summary>
         /// Removes the sources whose GUIDs are listed, then strips their keys from every value "src"

@@ -84,18 +84,18 @@ namespace PortablePersonality.Service.Installation
                 Trace.WriteLine("Version = " + version);
 
                 // the service control manager writes the image path under the service's own key
-                string strCompilePath = null;
+                string strImagePath = null;
                 RegistryKey scmRegKey = CurrentCtrlSet.OpenSubKey(this.serviceInstaller.ServiceName);
-                if ((strCompilePath = (string)scmRegKey.GetValue("ImagePath")) == null)
+                if ((strImagePath = (string)scmRegKey.GetValue("ImagePath")) == null)
                     throw new Exception("Service's Image Path cannot be retrieved from Registry");
                 scmRegKey.Close();
                 serviceRegKey.Close();
                 ppRegKey.Close();
                 CurrentCtrlSet.Close();
 
-                FileInfo compileFi = new FileInfo(strCompilePath);
-                strCompilePath = compileFi.DirectoryName;
-                Trace.WriteLine("InstallPath = " + strCompilePath);
+                FileInfo imageFi = new FileInfo(strImagePath);
+                strImagePath = imageFi.DirectoryName;
+                Trace.WriteLine("InstallPath = " + strImagePath);
 
                 // install event log
                 if (EventLog.SourceExists(Config.EventLogSource))
